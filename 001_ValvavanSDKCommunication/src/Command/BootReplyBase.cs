@@ -1,0 +1,15 @@
+namespace Valvavan.SDK.Communication.Command
+{
+    internal abstract class BootReplyBase
+    {
+        public byte[] Result { get; }
+
+        public BootReplyBase(byte[] data)
+        {
+            if (data[1] != 0xA5)
+            {
+                ValvavanException.ThrowBootError(data[1]);
+            }
+        }
+    }
+}

@@ -1,0 +1,32 @@
+using System;
+using Valvavan.SDK.Communication.Device.Exchange;
+
+namespace Valvavan.SDK.Communication.Command
+{
+    internal class ChangePinReply : ReplyBase
+    {
+        public ChangePinReply(DirectCommandReply reply)
+            : base(reply)
+        {
+        }
+    }
+
+    internal class ChangePinCommand : DirectCommand
+    {
+        public ChangePinCommand(byte[] pin, byte[] oldPin)
+            : base(FwCommand.CHANGEPIN)
+        {
+            if ((pin.Length < 1) || (pin.Length > 8) || (oldPin.Length < 1) || (oldPin.Length > 8))
+                throw new ArgumentException();
+
+            byte[] _newPin = new byte[8];
+            Array.Copy(pin, _newPin, pin.Length);
+
+            byte[] _oldPin = new byte[8];
+            Array.Copy(oldPin, _oldPin, oldPin.Length);
+
+            PutValue(_newPin);
+            PutValue(_oldPin);
+        }
+    }
+}

@@ -1,0 +1,14 @@
+using Valvavan.SDK.Communication.Device.Exchange;
+
+namespace Valvavan.SDK.Communication.Command
+{
+    internal sealed class EnumStorageCommand : DirectCommand
+    {
+        public EnumStorageCommand(byte tableNo, ushort key, ushort maxCount)
+            : base((FwCommand)(0xA700 + tableNo))
+        {
+            PutValue(key, true);
+            PutValue(maxCount, true);
+        }
+    }
+}

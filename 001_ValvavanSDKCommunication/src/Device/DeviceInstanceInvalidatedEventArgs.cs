@@ -1,0 +1,11 @@
+using System;
+
+namespace Valvavan.SDK.Communication.Device
+{
+    public class DeviceInstanceInvalidatedEventArgs : EventArgs
+    {
+        public DeviceInstanceInvalidatedEventArgs()
+        {
+        }
+    }
+}

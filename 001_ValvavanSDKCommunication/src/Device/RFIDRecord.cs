@@ -1,0 +1,8 @@
+namespace Valvavan.SDK.Communication.Device
+{
+    public class RFIDRecord
+    {
+        public ushort Id { get; set; }
+        public byte[] Data { get; set; }
+    }
+}

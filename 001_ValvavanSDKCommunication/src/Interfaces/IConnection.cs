@@ -1,0 +1,10 @@
+using Valvavan.SDK.Communication.Connection;
+
+namespace Valvavan.SDK.Communication.Interfaces
+{
+    public interface IConnection
+    {
+        ConnectionId ConnectionId { get; }
+        DeviceConnectionType ConnectionType { get; }
+    }
+}

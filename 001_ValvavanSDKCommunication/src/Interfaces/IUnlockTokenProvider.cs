@@ -1,0 +1,8 @@
+namespace Valvavan.SDK.Communication.Interfaces
+{
+    public interface IUnlockTokenProvider
+    {
+        void SaveUnlockToken(string token);
+        string GetUnlockToken();
+    }
+}

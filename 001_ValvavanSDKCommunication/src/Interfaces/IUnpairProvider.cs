@@ -1,0 +1,9 @@
+using System.Threading.Tasks;
+
+namespace Valvavan.SDK.Communication.Interfaces
+{
+    public interface IUnpairProvider
+    {
+        Task UnpairAsync(string id);
+    }
+}

@@ -1,0 +1,10 @@
+namespace Valvavan.SDK.Communication.LongOperations
+{
+    public interface ILongOperationsManager
+    {
+        LongOperation Create();
+        LongOperation Get(int id);
+
+        void Shutdown();
+    }
+}

@@ -1,0 +1,29 @@
+using System;
+using System.Collections.Generic;
+
+namespace Valvavan.SDK.Communication.Utils
+{
+    public class DeviceLogEntry
+    {
+        public const string UNKNOWN_TIME_STR = "  -- . -- . ----    -- : -- : --";
+
+        public System.DateTime Time { get; set; } = DateTime.MinValue;
+        public string Entry { get; set; } = String.Empty;
+        public override string ToString()
+        {
+            string timeStr;
+            if (Time == DateTime.MinValue)
+                timeStr = UNKNOWN_TIME_STR;
+            else
+                timeStr = Time.ToString();
+
+            return timeStr + Entry;
+        }
+    }
+
+    public class DailyDeviceLog
+    {
+        public System.DateTime Date { get; set; } = DateTime.MinValue;
+        public List<DeviceLogEntry> Entries { get; set; } = new List<DeviceLogEntry>();
+    }
+}

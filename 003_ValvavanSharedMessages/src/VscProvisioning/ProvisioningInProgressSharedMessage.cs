@@ -1,0 +1,14 @@
+using Valvavan.MessageBus.Interfaces;
+
+namespace Valvavan.SharedMessages.VscProvisioning
+{
+    public class ProvisioningInProgressSharedMessage : ISharedMessage
+    {
+        public string SenderId { get; set; }
+
+        public ProvisioningInProgressSharedMessage(string senderId)
+        {
+            SenderId = senderId;
+        }
+    }
+}
