@@ -49,16 +49,16 @@ namespace WinBle
         {
             if (!_isRunning)
             {
-                _log.WriteLine("Adapter watcher is starting", LogErrorSeverity.Info);
+                _log.WriteLine("Adapter watcher is starting", LogErrorSeverity.Information);
                 _isRunning = true;
                 _adapterWatcher.Start();
-                _log.WriteLine("Adapter watcher started", LogErrorSeverity.Info);
+                _log.WriteLine("Adapter watcher started", LogErrorSeverity.Information);
             }
         }
 
         private async void AdapterWatcher_Added(DeviceWatcher sender, DeviceInformation args)
         {
-            _log.WriteLine("Adapter found", LogErrorSeverity.Info);
+            _log.WriteLine("Adapter found", LogErrorSeverity.Information);
 
             if (_bluetoothRadio == null)
             {
@@ -67,11 +67,11 @@ namespace WinBle
                     _bluetoothAdapter = await BluetoothAdapter.GetDefaultAsync();
                     if (_bluetoothAdapter != null)
                     {
-                        _log.WriteLine("Found default adapter", LogErrorSeverity.Info);
+                        _log.WriteLine("Found default adapter", LogErrorSeverity.Information);
                         _bluetoothRadio = await _bluetoothAdapter.GetRadioAsync();
                         _bluetoothRadio.StateChanged += BluetoothRadio_StateChanged;
-                        _log.WriteLine("Subscribed", LogErrorSeverity.Info);
-                        _log.WriteLine($"Radio state: {_bluetoothRadio?.State}", LogErrorSeverity.Info);
+                        _log.WriteLine("Subscribed", LogErrorSeverity.Information);
+                        _log.WriteLine($"Radio state: {_bluetoothRadio?.State}", LogErrorSeverity.Information);
                     }
 
                     AdapterState = _bluetoothRadio?.State == RadioState.On ? BluetoothAdapterState.PoweredOn : BluetoothAdapterState.Unknown;
@@ -87,7 +87,7 @@ namespace WinBle
 
         private void AdapterWatcher_Removed(DeviceWatcher sender, DeviceInformationUpdate args)
         {
-            _log.WriteLine("Adapter removed", LogErrorSeverity.Info);
+            _log.WriteLine("Adapter removed", LogErrorSeverity.Information);
 
             if (args.Id == _bluetoothAdapter?.DeviceId)
             {
@@ -98,7 +98,7 @@ namespace WinBle
 
         private void BluetoothRadio_StateChanged(Radio sender, object args)
         {
-            _log.WriteLine($"BLE radio state changed to {sender.State}", LogErrorSeverity.Info);
+            _log.WriteLine($"BLE radio state changed to {sender.State}", LogErrorSeverity.Information);
             AdapterState = sender.State == RadioState.On ? BluetoothAdapterState.PoweredOn : BluetoothAdapterState.Unknown;
         }
 
@@ -106,12 +106,12 @@ namespace WinBle
         {
             if (_isRunning)
             {
-                _log.WriteLine($"Restarting adapter watcher", LogErrorSeverity.Info);
+                _log.WriteLine($"Restarting adapter watcher", LogErrorSeverity.Information);
                 _adapterWatcher.Stop();
                 AdapterState = BluetoothAdapterState.Unknown;
                 await Task.Delay(500);
                 _adapterWatcher.Start();
-                _log.WriteLine($"Watcher restarted", LogErrorSeverity.Info);
+                _log.WriteLine($"Watcher restarted", LogErrorSeverity.Information);
             }
         }
     }

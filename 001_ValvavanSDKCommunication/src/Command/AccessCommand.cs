@@ -7,7 +7,7 @@ namespace Valvavan.SDK.Communication.Command
 {
     internal sealed class AccessCommand : DirectCommand
     {
-        public AccessCommand(DateTime ctime, byte[] key, AccessParams prm) : base((int)FwCommand.AddMasterKey)
+        public AccessCommand(DateTime ctime, byte[] key, AccessParams prm) : base((int)FwCommand.ACCESS)
         {
             var uTime = BitConverter.GetBytes((int)ctime.ConvertToUnixTime());
 

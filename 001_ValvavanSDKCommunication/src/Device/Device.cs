@@ -526,7 +526,7 @@ namespace Valvavan.SDK.Communication.Device
             try
             {
                 // If device is hardware WD
-                if (connectionController.Connection.ConnectionType == Valvavan.ARM.ConnectionType.DongleBluetooth)
+                if (connectionController.Connection.ConnectionType == DeviceConnectionType.Bluetooth)
                 {
                     return connectionController.Id;
                 }
@@ -1483,7 +1483,7 @@ namespace Valvavan.SDK.Communication.Device
             await DeleteStorage(tableNo, v);
         }
 
-        public IAsyncEnumerable<Command.StorageRecord> EnumRecordsAsync(byte tableNo, ushort key = 0, ushort replyPageSize = 10, int? timeout = null)
+        public Dasync.Collections.IAsyncEnumerable<Command.StorageRecord> EnumRecordsAsync(byte tableNo, ushort key = 0, ushort replyPageSize = 10, int? timeout = null)
         {
             return new AsyncEnumerable<Command.StorageRecord>(async @yield =>
             {
@@ -1505,7 +1505,7 @@ namespace Valvavan.SDK.Communication.Device
             });
         }
 
-        public IAsyncEnumerable<Command.StorageRecord> LookupRecordsAsync(byte tableNo, byte[] data, ushort offset = 0, ushort key = 0, ushort maxCount = 10, int? timeout = null)
+        public Dasync.Collections.IAsyncEnumerable<Command.StorageRecord> LookupRecordsAsync(byte tableNo, byte[] data, ushort offset = 0, ushort key = 0, ushort maxCount = 10, int? timeout = null)
         {
             return new AsyncEnumerable<Command.StorageRecord>(async yield =>
             {
@@ -1527,7 +1527,7 @@ namespace Valvavan.SDK.Communication.Device
             });
         }
 
-        public IAsyncEnumerable<Command.StorageRecord> SubstringAsync(byte tableNo, string substr, ushort offset = 0, ushort key = 0, ushort maxCount = 10, int? timeout = null)
+        public Dasync.Collections.IAsyncEnumerable<Command.StorageRecord> SubstringAsync(byte tableNo, string substr, ushort offset = 0, ushort key = 0, ushort maxCount = 10, int? timeout = null)
         {
             return new AsyncEnumerable<Command.StorageRecord>(async yield =>
             {
@@ -1622,7 +1622,7 @@ namespace Valvavan.SDK.Communication.Device
                 var FiveByteRFID = new byte[5];
                 Array.Copy(InitialRFID, FiveByteRFID, Math.Min(InitialRFID.Length, 5));
                 rfid.Data = FiveByteRFID;
-                await WriteStorage((byte)DeviceStorageTable.RFID, rfid.Id, rfid.Data);
+                await WriteStorage((byte)StorageTable.RFID, rfid.Id, rfid.Data);
             }
             else
                 throw new System.ArgumentException("Data more then 5 bytes");
@@ -1630,14 +1630,14 @@ namespace Valvavan.SDK.Communication.Device
 
         public async Task DeleteRFIDRecord(ushort id)
         {
-            await DeleteStorage((byte)DeviceStorageTable.RFID, id);
+            await DeleteStorage((byte)StorageTable.RFID, id);
         }
 
         public async Task<List<RFIDRecord>> ReadRFIDRecords()
         {
             var RFIDTable = new List<RFIDRecord>();
 
-            await EnumRecordsAsync((byte)DeviceStorageTable.RFID)
+            await EnumRecordsAsync((byte)StorageTable.RFID)
                     .ForEachAsync(x => RFIDTable.Add(new RFIDRecord { Id = x.Key, Data = x.Data }));
                     
             return RFIDTable;

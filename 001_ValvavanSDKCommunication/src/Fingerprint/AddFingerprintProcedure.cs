@@ -15,6 +15,8 @@ namespace Valvavan.SDK.Communication.Fingerprint
 
     public sealed class AddFingerprintProcedure
     {
+        const sbyte FP_COMMANDS_TIMEOUT = 20;
+
         public event EventHandler<FingerprintSuccessfulScannedArgs> FingerprintSuccessfulScanned;
 
         TaskCompletionSource<bool> _tcs = new TaskCompletionSource<bool>();
@@ -32,10 +34,10 @@ namespace Valvavan.SDK.Communication.Fingerprint
                 
                 if (fpInfo.Status != FpAddStatus.FpAddStatus_Idle)
                 {
-                    await device.CancelFingerprintOperation();
+                    await device.CancelFingerprintOperation(FP_COMMANDS_TIMEOUT);
                 }
                 ct.ThrowIfCancellationRequested();
-                await device.AddFingerprint(true); // AddFingerprintCommand with channel param true give first result
+                await device.AddFingerprint(true, FP_COMMANDS_TIMEOUT); // AddFingerprintCommand with channel param true give first result
 
                 if (await _tcs.Task.TimeoutAfter(10_000, ct))
                 {
@@ -49,7 +51,7 @@ namespace Valvavan.SDK.Communication.Fingerprint
                         ct.ThrowIfCancellationRequested();
 
                         _tcs = new TaskCompletionSource<bool>();
-                        var addNextResult = await device.AddFingerprint(false);
+                        var addNextResult = await device.AddFingerprint(false, FP_COMMANDS_TIMEOUT);
 
                         if (await _tcs.Task.TimeoutAfter(10_000, ct))
                         {
@@ -80,7 +82,7 @@ namespace Valvavan.SDK.Communication.Fingerprint
             finally
             {
                 device.FingerprintStateChanged -= Device_FingerprintStateChanged;
-                await device.CancelFingerprintOperation();
+                await device.CancelFingerprintOperation(FP_COMMANDS_TIMEOUT);
             }
         }
 

@@ -23,9 +23,9 @@ namespace Valvavan.SDK.Communication.Interfaces
         Task DeleteStorage(byte tableNo, ushort key, int? timeout = null);
         Task DeleteStorage(byte tableNo, ushort[] key, int? timeout = null);
         Task DeleteStorageTable(byte tableNo, int? timeout = null);
-        IAsyncEnumerable<StorageRecord> EnumRecordsAsync(byte tableNo, ushort key = 0, ushort maxCount = 30, int? timeout = null);
-        IAsyncEnumerable<StorageRecord> LookupRecordsAsync(byte tableNo, byte[] data, ushort offset = 0, ushort key = 0, ushort maxCount = 10, int? timeout = null);
-        IAsyncEnumerable<StorageRecord> SubstringAsync(byte tableNo, string substr, ushort offset = 0, ushort key = 0, ushort maxCount = 10, int? timeout = null);
+        Dasync.Collections.IAsyncEnumerable<StorageRecord> EnumRecordsAsync(byte tableNo, ushort key = 0, ushort maxCount = 30, int? timeout = null);
+        Dasync.Collections.IAsyncEnumerable<StorageRecord> LookupRecordsAsync(byte tableNo, byte[] data, ushort offset = 0, ushort key = 0, ushort maxCount = 10, int? timeout = null);
+        Dasync.Collections.IAsyncEnumerable<StorageRecord> SubstringAsync(byte tableNo, string substr, ushort offset = 0, ushort key = 0, ushort maxCount = 10, int? timeout = null);
         Task<GetOtpReply> GetOtp(byte tableNo, ushort key, int? timeout = null);
     }
 }

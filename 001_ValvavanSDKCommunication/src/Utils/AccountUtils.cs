@@ -15,7 +15,7 @@ namespace Valvavan.SDK.Communication.Utils
          *      @.\user        *
          *      #.\user        *
          ***********************/
-        public static string RemoveSpecialSymbols(string value)
+        public static string RemoveSpecialSymbols(this string value)
         {
             string result = value;
 
@@ -25,7 +25,7 @@ namespace Valvavan.SDK.Communication.Utils
             return result;
         }
 
-        public static string AddSpecialSymbol(string value, string specialSymbol = "@")
+        public static string AddSpecialSymbol(this string value, string specialSymbol = "@")
         {
             return value.Insert(0, specialSymbol);
         }

@@ -7,7 +7,7 @@ namespace Valvavan.SDK.Communication.Utils
 {
     public static class BitUtils
     {
-        public static void SetBit(ref byte Byte, int pos, bool value)
+        public static void SetBit(ref this byte Byte, int pos, bool value)
         {
             if (value)
                 Byte |= (byte)(1 << pos);
@@ -21,7 +21,7 @@ namespace Valvavan.SDK.Communication.Utils
                 SetBit(ref Byte, i, bitValues[i]);
         }
 
-        public static bool GetBit(byte Byte, int pos)
+        public static bool GetBit(this byte Byte, int pos)
         {
             return (Byte & (1 << pos)) != 0;
         }

@@ -146,13 +146,13 @@ namespace Valvavan.SDK.Communication.Utils
         }
         #endregion
 
-        public static uint ConvertToUnixTime(DateTime datetime)
+        public static uint ConvertToUnixTime(this DateTime datetime)
         {
             DateTime sTime = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
             return (uint)(datetime - sTime).TotalSeconds;
         }
 
-        public static DateTime UnixTimeToDateTime(uint unixtime)
+        public static DateTime UnixTimeToDateTime(this uint unixtime)
         {
             DateTime sTime = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
             return sTime.AddSeconds(unixtime).ToLocalTime();

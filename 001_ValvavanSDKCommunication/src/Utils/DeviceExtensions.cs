@@ -33,12 +33,12 @@ namespace Valvavan.SDK.Communication.Utils
 
         public static bool IsWinBleConnection(this IDevice device)
         {
-            return device.DeviceConnection.Connection.ConnectionId.IdProvider == (byte)ConnectionProviderType.WinBle;
+            return device.DeviceConnection.Connection.ConnectionId.IdProvider == (byte)DefaultConnectionIdProvider.WinBle;
         }
 
         public static bool IsCsrConnection(this IDevice device)
         {
-            return device.DeviceConnection.Connection.ConnectionId.IdProvider == (byte)ConnectionProviderType.Csr;
+            return device.DeviceConnection.Connection.ConnectionId.IdProvider == (byte)DefaultConnectionIdProvider.Csr;
         }
 
         public static string GetDeviceModelName(this IDevice device)

@@ -26,4 +26,18 @@ namespace Valvavan.SDK.Communication.Utils
         public System.DateTime Date { get; set; } = DateTime.MinValue;
         public List<DeviceLogEntry> Entries { get; set; } = new List<DeviceLogEntry>();
     }
+
+    public static class DeviceLogParser
+    {
+        /// <summary>
+        /// Reads a little-endian UInt32 at the offset; bytes past the end of the data count as zero.
+        /// </summary>
+        public static uint BinToUint32(byte[] data, int offset)
+        {
+            uint value = 0;
+            for (int i = 3; i >= 0; i--)
+                value = (value << 8) | (offset + i < data.Length ? data[offset + i] : (byte)0);
+            return value;
+        }
+    }
 }

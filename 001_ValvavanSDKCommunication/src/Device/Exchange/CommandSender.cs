@@ -27,7 +27,7 @@ namespace Valvavan.SDK.Communication.Device.Exchange
 
         IntPtr _context = IntPtr.Zero;
 
-        static TaskCompletionSource<DirectCommandReply> _commandTcs = null;
+        TaskCompletionSource<DirectCommandReply> _commandTcs = null;
 
         public CommandSender(IConnectionController connectionController,
                              byte channelNo, byte eccCurve, ILog log)

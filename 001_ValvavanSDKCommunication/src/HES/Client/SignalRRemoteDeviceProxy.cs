@@ -17,7 +17,7 @@ namespace Valvavan.SDK.Communication.HES.Client
     /// Represents a remote device that is persistently available on a remote host - 
     /// also communicates with a device remotely via HES Service
     /// </summary>
-    public class SignalRRemoteDeviceProxy : IRemoteDeviceProxy
+    public partial class SignalRRemoteDeviceProxy : IRemoteDeviceProxy
     {
         readonly Logger _log;
         readonly int _defaultTimeout;
@@ -511,7 +511,7 @@ namespace Valvavan.SDK.Communication.HES.Client
             _hubConnection.Closed -= HubConnection_Closed;
         }
 
-        private async void SendCommandAndWaitResponseAsync(RemoteCommand command, int timeout)
+        private async Task SendCommandAndWaitResponseAsync(RemoteCommand command, int timeout)
         {
             HesResponse fResponse = null;
             try
@@ -530,6 +530,9 @@ namespace Valvavan.SDK.Communication.HES.Client
             catch (Exception ex)
             {
                 _log.WriteLine(ex.Message, Logging.LogErrorSeverity.Information);
+                // The relay failed before the HES had its answer (e.g. the vault is not connected): tell the HES
+                if (fResponse == null)
+                    await SendErrorMessageReply(nameof(RemoteCommandResponse), ex.Message);
             }
 
 
@@ -542,7 +545,7 @@ namespace Valvavan.SDK.Communication.HES.Client
             }
         }
 
-        private async void SendCommand(ControlCommand command)
+        private async Task SendCommand(ControlCommand command)
         {
             try
             {

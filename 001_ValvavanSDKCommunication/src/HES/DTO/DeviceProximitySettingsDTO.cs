@@ -1,0 +1,7 @@
+namespace Valvavan.SDK.Communication.HES.DTO
+{
+    public class DeviceProximitySettingsDTO
+    {
+        public string Mac { get; set; }
+    }
+}

@@ -1,0 +1,6 @@
+namespace Valvavan.SDK.Communication.HES.DTO
+{
+    public class HwVaultInfoFromHesDTO
+    {
+    }
+}

@@ -1,0 +1,8 @@
+using System;
+
+namespace Valvavan.SDK.Communication.NamedPipes
+{
+    public class ClientDisconnectedEventArgs : EventArgs
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace Valvavan.SDK.Communication.NamedPipes
+{
+    public class TaskResult
+    {
+    }
+}
