@@ -11,7 +11,7 @@ namespace Valvavan.SDK.Communication.Device
             get 
             {
                 return (byte)((MasterKey_Bond ? 0x01 : 0x00) | 
-                               (MasterKey_Connect ? 0x02 : 0x00) | 
+                               (MasterKey_Channel ? 0x02 : 0x00) | 
                                (MasterKey_Connect ? 0x04 : 0x00) | 
                                (MasterKey_Channel ? 0x08 : 0x00));
             } 
@@ -26,7 +26,7 @@ namespace Valvavan.SDK.Communication.Device
             get
             {
                 return (byte)((Button_Bond ? 0x01 : 0x00) |
-                               (Button_Connect ? 0x02 : 0x00) |
+                               (Button_Channel ? 0x02 : 0x00) |
                                (Button_Connect ? 0x04 : 0x00) |
                                (Button_Channel ? 0x08 : 0x00));
             }
@@ -41,7 +41,7 @@ namespace Valvavan.SDK.Communication.Device
             get
             {
                 return (byte)((Pin_Bond ? 0x01 : 0x00) |
-                               (Pin_Connect ? 0x02 : 0x00) |
+                               (Pin_Channel ? 0x02 : 0x00) |
                                (Pin_Connect ? 0x04 : 0x00) |
                                (Pin_Channel ? 0x08 : 0x00));
             }

@@ -79,6 +79,10 @@ namespace Valvavan.SDK.Communication.Fingerprint
                     throw new ValvavanException(ValvavanErrorCode.FingerprintOperationTimeout);
                 }
             }
+            catch (TimeoutException)
+            {
+                throw new ValvavanException(ValvavanErrorCode.FingerprintOperationTimeout);
+            }
             finally
             {
                 device.FingerprintStateChanged -= Device_FingerprintStateChanged;

@@ -26,10 +26,11 @@ namespace Valvavan.SDK.Communication.Utils
 
         public int Next()
         {
+            int value = _value;
             if (_value < _max)
-                _value += _increment;
+                _value = System.Math.Min(_value + _increment, _max);
 
-            return _value;
+            return value;
         }
 
         public int Reset()
