@@ -5,12 +5,11 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Valvavan.SDK.Communication;
-using Valvavan.SDK.Communication.Connection;
 using Valvavan.SDK.Communication.Device;
-using Valvavan.SDK.Communication.Interfaces;
 using Valvavan.SDK.Communication.Tasks;
 using Valvavan.Stubs.Vault;
 using Xunit;
+using static Valvavan.Tests.DeviceTests;
 using E = Valvavan.SDK.Communication.ValvavanErrorCode;
 
 namespace Valvavan.Tests
@@ -27,24 +26,10 @@ namespace Valvavan.Tests
 
         static byte[] Pin(string digits) => Encoding.ASCII.GetBytes(digits);
 
-        static async Task<(Vault Vault, IDevice Device)> Connect(VaultOptions options)
-        {
-            var vault = new Vault(options);
-            var coordinator = new ConnectionManagersCoordinator();
-            coordinator.AddConnectionManager(new VaultConnectionManager(vault));
-            var devices = new DeviceManager(coordinator, null);
-            coordinator.Start();
-            var device = Assert.Single(devices.Devices);
-            Assert.True(await device.WaitInitialization(Timeout, CancellationToken.None));
-            return (vault, device);
-        }
-
-        static async Task<E> Fails(Func<Task> action) => (await Assert.ThrowsAsync<ValvavanException>(action)).ErrorCode;
-
         [Fact]
         public async Task J4_SetChangeAndEnterPin()
         {
-            var (_, device) = await Connect(new VaultOptions { MasterKey = MasterKey });
+            var (_, _, device) = await Connect();
             await device.Access(DateTime.UtcNow, MasterKey, new AccessParams { Pin_Connect = true, PinMinLength = 4, PinMaxTries = 3 });
             Assert.True(device.AccessLevel.IsNewPinRequired);
             Assert.Equal(E.ERR_PIN_NOT_SET, await Fails(() => device.ReadStorage(Accounts, 1)));
@@ -65,7 +50,7 @@ namespace Valvavan.Tests
         [Fact]
         public async Task WrongPinsLockTheVaultAndTheMasterKeySetsOrResetsThePin()
         {
-            var (_, device) = await Connect(new VaultOptions { MasterKey = MasterKey, Pin = Pin("2580"), PinAttempts = 2 });
+            var (_, _, device) = await Connect(new VaultOptions { MasterKey = MasterKey, Pin = Pin("2580"), PinAttempts = 2 });
             await device.ResetAuthorization();
             Assert.Equal(E.ERR_PIN_WRONG, await device.EnterPin(Pin("0000")));
             Assert.Equal(1, device.PinAttemptsRemain);
@@ -90,14 +75,14 @@ namespace Valvavan.Tests
         [Fact]
         public async Task ChangePinUsesSetPinBeforeFirmware3_6_12()
         {
-            var (_, older) = await Connect(new VaultOptions { MasterKey = MasterKey, Pin = Pin("1111"), FirmwareVersion = new Version(3, 6, 11) });
+            var (_, _, older) = await Connect(new VaultOptions { MasterKey = MasterKey, Pin = Pin("1111"), FirmwareVersion = new Version(3, 6, 11) });
             Assert.Equal(E.ERR_PIN_WRONG, await older.ChangePin(Pin("2222"), Pin("9999")));
             Assert.Equal(E.Ok, await older.ChangePin(Pin("2222"), Pin("1111")));
             await older.ResetAuthorization();
             Assert.Equal(E.Ok, await older.EnterPin(Pin("2222")));
 
             // from 3.6.12 on SETPIN only sets a first PIN and CHANGEPIN changes it
-            var (_, newer) = await Connect(new VaultOptions { MasterKey = MasterKey, Pin = Pin("1111"), FirmwareVersion = new Version(3, 6, 12) });
+            var (_, _, newer) = await Connect(new VaultOptions { MasterKey = MasterKey, Pin = Pin("1111"), FirmwareVersion = new Version(3, 6, 12) });
             Assert.Equal(E.ERR_UNSUPPORTED, await Fails(() => newer.SetPin(Pin("2222"), Pin("1111"))));
             Assert.Equal(E.Ok, await newer.ChangePin(Pin("2222"), Pin("1111")));
         }
@@ -105,7 +90,7 @@ namespace Valvavan.Tests
         [Fact]
         public async Task J5_LinkAccessProfileAndPassphrase()
         {
-            var (vault, device) = await Connect(new VaultOptions());
+            var (vault, _, device) = await Connect(new VaultOptions());
             Assert.True(device.AccessLevel.IsLinkRequired);
             await Assert.ThrowsAsync<ArgumentException>(() => device.Link(MasterKey, Pin("12345"), 5));
             await device.Link(MasterKey, Pin("123456"), 5, Pin("2468"));
@@ -141,7 +126,7 @@ namespace Valvavan.Tests
         [Fact]
         public async Task LockByCodeCountsWrongCodesAndTheMasterKeyUnlocks()
         {
-            var (_, device) = await Connect(new VaultOptions { MasterKey = MasterKey });
+            var (_, _, device) = await Connect();
             Assert.Equal(E.ERR_KEY_WRONG, await Fails(() => device.LockDeviceCode(OtherKey, Pin("246810"), 3)));
             await device.LockDeviceCode(MasterKey, Pin("246810"), 3);
             Assert.True(device.AccessLevel.IsLocked);
@@ -167,7 +152,7 @@ namespace Valvavan.Tests
         [Fact]
         public async Task WipeWaitsForTheButtonAndClearsTheVault()
         {
-            var (vault, device) = await Connect(new VaultOptions { MasterKey = MasterKey, Pin = Pin("1234") });
+            var (vault, _, device) = await Connect(new VaultOptions { MasterKey = MasterKey, Pin = Pin("1234") });
             await device.WriteStorage(Accounts, 1, "secret");
             var wiped = new List<FwWipeStatus>();
             device.WipeFinished += (s, e) => wiped.Add(e.Status);
@@ -190,7 +175,7 @@ namespace Valvavan.Tests
         [Fact]
         public async Task J6_ButtonConfirmation()
         {
-            var (vault, device) = await Connect(new VaultOptions { MasterKey = MasterKey });
+            var (vault, _, device) = await Connect();
             var presses = new List<ButtonPressCode>();
             device.ButtonPressed += (s, code) => presses.Add(code);
             await device.Confirm(30);
@@ -210,7 +195,7 @@ namespace Valvavan.Tests
         [Fact]
         public async Task ButtonRequestsEndWithoutAPress()
         {
-            var (_, device) = await Connect(new VaultOptions { MasterKey = MasterKey });
+            var (_, _, device) = await Connect();
             await device.Confirm(0);
             // under a second the vault waits without a limit; the host gives up
             Assert.Equal(E.ButtonConfirmationTimeout, await Fails(() => device.WaitButtonConfirmation(300, CancellationToken.None)));
@@ -225,7 +210,7 @@ namespace Valvavan.Tests
         [Fact]
         public async Task J8_LicencesAreRefusedAndSlotsStayEmpty()
         {
-            var (_, device) = await Connect(new VaultOptions { MasterKey = MasterKey });
+            var (_, _, device) = await Connect();
             var licence = new byte[128];
             Encoding.ASCII.GetBytes(device.SerialNo).CopyTo(licence, 48);
 

@@ -33,7 +33,7 @@ namespace Valvavan.Tests
         const byte Accounts = (byte)StorageTable.Accounts;
         static readonly byte[] MasterKey = Enumerable.Range(1, 32).Select(i => (byte)i).ToArray();
 
-        static async Task<(Vault Vault, DeviceManager Devices, IDevice Device)> Connect(VaultOptions options = null)
+        internal static async Task<(Vault Vault, DeviceManager Devices, IDevice Device)> Connect(VaultOptions options = null)
         {
             var vault = new Vault(options ?? new VaultOptions { MasterKey = MasterKey });
             var coordinator = new ConnectionManagersCoordinator();
@@ -45,7 +45,7 @@ namespace Valvavan.Tests
             return (vault, devices, device);
         }
 
-        static async Task<ValvavanErrorCode> Fails(Func<Task> action) => (await Assert.ThrowsAsync<ValvavanException>(action)).ErrorCode;
+        internal static async Task<ValvavanErrorCode> Fails(Func<Task> action) => (await Assert.ThrowsAsync<ValvavanException>(action)).ErrorCode;
 
         static Task<ushort[]> Keys(Dasync.Collections.IAsyncEnumerable<StorageRecord> records) => records.Select(r => r.Key).ToArrayAsync();
 

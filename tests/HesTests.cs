@@ -47,7 +47,7 @@ namespace Valvavan.Tests
             public void ClearAccessKey() => AccessKeysSaved = 0;
             public bool HasAccessKey() => AccessKeysSaved > 0;
 
-            public void WriteLine(string source, string message, LogErrorSeverity severity = LogErrorSeverity.Information, string stackTrace = null) { }
+            public void WriteLine(string source, string message, LogErrorSeverity severity = LogErrorSeverity.Information, string stackTrace = null) { System.IO.File.AppendAllText("/tmp/vv/hesdbg.txt", source + ": " + message + "\n"); }
             public void WriteLine(string source, Exception ex, LogErrorSeverity severity = LogErrorSeverity.Error) { }
             public void WriteLine(string source, string message, Exception ex, LogErrorSeverity severity = LogErrorSeverity.Error) { }
             public void WriteDebugLine(string source, string message, LogErrorSeverity severity = LogErrorSeverity.Debug) { }
