@@ -2,6 +2,7 @@ using System;
 using System.IdentityModel.Tokens.Jwt;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading;
@@ -47,7 +48,7 @@ namespace Valvavan.Tests
             public void ClearAccessKey() => AccessKeysSaved = 0;
             public bool HasAccessKey() => AccessKeysSaved > 0;
 
-            public void WriteLine(string source, string message, LogErrorSeverity severity = LogErrorSeverity.Information, string stackTrace = null) { System.IO.File.AppendAllText("/tmp/vv/hesdbg.txt", source + ": " + message + "\n"); }
+            public void WriteLine(string source, string message, LogErrorSeverity severity = LogErrorSeverity.Information, string stackTrace = null) { }
             public void WriteLine(string source, Exception ex, LogErrorSeverity severity = LogErrorSeverity.Error) { }
             public void WriteLine(string source, string message, Exception ex, LogErrorSeverity severity = LogErrorSeverity.Error) { }
             public void WriteDebugLine(string source, string message, LogErrorSeverity severity = LogErrorSeverity.Debug) { }
@@ -107,14 +108,14 @@ namespace Valvavan.Tests
         public async Task J14_HubConnectivity()
         {
             var ws = new Workstation();
-            int port;
-            await using (var hes = await HesServer.StartAsync())
-            {
-                // the hub answers 401 to a caller without a token: it is there
-                Assert.True(await HubConnectivityChecker.CheckHubConnectivity(hes.Address, ws));
-                port = new Uri(hes.Address).Port;
-            }
-            Assert.False(await HubConnectivityChecker.CheckHubConnectivity($"http://127.0.0.1:{port}", ws));
+            await using var hes = await HesServer.StartAsync();
+            // the hub answers 401 to a caller without a token: it is there
+            Assert.True(await HubConnectivityChecker.CheckHubConnectivity(hes.Address, ws));
+
+            // a port held by a socket that does not listen: nothing answers there
+            using var idle = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+            idle.Bind(new IPEndPoint(IPAddress.Loopback, 0));
+            Assert.False(await HubConnectivityChecker.CheckHubConnectivity($"http://{idle.LocalEndPoint}", ws));
         }
 
         [Fact]

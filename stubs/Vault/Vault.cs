@@ -13,7 +13,8 @@
  *   control packet from the host: [0, FwControlCommand, channel << 5, ...].
  *
  * Partial files: Vault.Storage.cs (storage tables, OTP), Vault.Maintenance.cs (ping, log, random data, time, logout,
- * garbage collection). Further firmware parts go into their own partial files with [VaultCommand] handlers.
+ * garbage collection), Vault.Pin.cs, Vault.MasterKey.cs (link, access profile, passphrase, code lock, wipe),
+ * Vault.Button.cs, Vault.License.cs, Vault.Fingerprint.cs (sensor) and Vault.Boot.cs (bootloader).
  */
 using System;
 using System.Collections.Generic;
