@@ -31,12 +31,12 @@ namespace Valvavan.Tests
         {
             var (_, _, device) = await Connect();
             await device.Access(DateTime.UtcNow, MasterKey, new AccessParams { Pin_Connect = true, PinMinLength = 4, PinMaxTries = 3 });
-            Assert.True(device.AccessLevel.IsNewPinRequired);
+            Assert.True(device.AccessLevel.IsNewPinRequired && !device.IsAuthorized);
             Assert.Equal(E.ERR_PIN_NOT_SET, await Fails(() => device.ReadStorage(Accounts, 1)));
 
             Assert.Equal(E.ERR_PIN_TOO_SHORT, await device.SetPin(Pin("123")));
             Assert.Equal(E.Ok, await device.SetPin(Pin("1234")));
-            Assert.True(device.AccessLevel.IsAllOk);
+            Assert.True(device.AccessLevel.IsAllOk && device.IsAuthorized);
             Assert.Equal(E.ERR_PIN_WRONG, await device.ChangePin(Pin("5678"), Pin("4321")));
             Assert.Equal(2, device.PinAttemptsRemain);
             Assert.Equal(E.Ok, await device.ChangePin(Pin("5678"), Pin("1234")));
@@ -45,6 +45,11 @@ namespace Valvavan.Tests
             Assert.Equal(E.ERR_PIN_WRONG, await device.EnterPin(Pin("1234")));
             Assert.Equal(E.Ok, await device.EnterPin(Pin("5678")));
             Assert.Equal((3, true), (device.PinAttemptsRemain, device.IsAuthorized));
+
+            Assert.Equal(E.Ok, await device.ResetPin(MasterKey));
+            Assert.False(device.IsAuthorized);
+            Assert.Equal(E.Ok, await device.SetPin(Pin("2468")));
+            Assert.True(device.IsAuthorized);
         }
 
         [Fact]

@@ -78,7 +78,7 @@ namespace Valvavan.Tests
             Assert.Equal(ValvavanErrorCode.BleConnectionNotConnected, await Fails(() => device.Ping("x")));
 
             Assert.Same(device, await devices.Connect(vault.Connection.ConnectionId));
-            Assert.True(await device.WaitInitialization(Timeout, CancellationToken.None));
+            Assert.True(await device.WaitInitialization(Timeout, CancellationToken.None) && device.IsAuthorized);
 
             await devices.RemoveConnection(device.DeviceConnection);
             Assert.Same(device, Assert.Single(removed));

@@ -2,6 +2,7 @@ using System;
 using System.IdentityModel.Tokens.Jwt;
 using System.Linq;
 using System.Net;
+using System.Net.Http;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
@@ -164,36 +165,27 @@ namespace Valvavan.Tests
         public async Task J15_EndpointCertificateManager_TrustsSelfSignedEndpointOnlyWhenAllowed()
         {
             await using var hes = await HesServer.StartAsync(https: true);
-            var url = hes.Address + "api/identity/tokenchallenge";
-            Assert.False(await Reaches(url));
+            var ws = new Workstation();
+            var provider = ws.NewTokenProvider();
+            await Assert.ThrowsAsync<HttpRequestException>(() => provider.UpdateAuthorization(hes.Address));
+            Assert.False(await HubConnectivityChecker.CheckHubConnectivity(hes.Address, ws));
 
             EndpointCertificateManager.Enable();
             try
             {
-                Assert.False(await Reaches(url));
+                await Assert.ThrowsAsync<HttpRequestException>(() => provider.UpdateAuthorization(hes.Address));
                 EndpointCertificateManager.AllowCertificate(hes.Address);
-                Assert.True(await Reaches(url));
+                Assert.NotEmpty(await provider.GetToken(hes.Address));
+                Assert.True(await HubConnectivityChecker.CheckHubConnectivity(hes.Address, ws));
+                provider.Revoke();
+
                 EndpointCertificateManager.DisableCertificate(hes.Address);
-                Assert.False(await Reaches(url));
+                await Assert.ThrowsAsync<HttpRequestException>(() => provider.UpdateAuthorization(hes.Address));
+                Assert.False(await HubConnectivityChecker.CheckHubConnectivity(hes.Address, ws));
             }
             finally
             {
                 EndpointCertificateManager.Disable();
-            }
-        }
-
-        static async Task<bool> Reaches(string url)
-        {
-            var request = (HttpWebRequest)WebRequest.Create(url);
-            request.KeepAlive = false;
-            try
-            {
-                using var response = await request.GetResponseAsync();
-                return true;
-            }
-            catch (WebException)
-            {
-                return false;
             }
         }
     }

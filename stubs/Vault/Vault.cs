@@ -441,9 +441,9 @@ namespace Valvavan.Stubs.Vault
 
         bool IsLocked => _lockedByPin || _lockedByCode;
 
-        /// <summary>AccessLevel byte: link 0x01, new PIN 0x02, master key 0x04, PIN 0x08, button 0x10, locked 0x80.</summary>
+        /// <summary>AccessLevel byte: link 0x01, new PIN 0x02, master key 0x04, PIN 0x08 (also while a new PIN is required), button 0x10, locked 0x80.</summary>
         byte AccessByte => (byte)((_masterKey == null ? 0x01 : 0) | (_newPinRequired ? 0x02 : 0) | (_masterKeyRequired ? 0x04 : 0)
-            | (_pinRequired ? 0x08 : 0) | (_buttonRequired ? 0x10 : 0) | (IsLocked ? 0x80 : 0));
+            | (_pinRequired || _newPinRequired ? 0x08 : 0) | (_buttonRequired ? 0x10 : 0) | (IsLocked ? 0x80 : 0));
 
         /// <summary>Locked by code 0x40, can unlock 0x20, locked by PIN 0x10, unlock attempts in the low nibble.</summary>
         byte LockByte => (byte)((_lockedByCode ? 0x40 : 0) | (_canUnlock ? 0x20 : 0) | (_lockedByPin ? 0x10 : 0) | (_unlockAttemptsRemain & 0x0F));

@@ -808,7 +808,7 @@ namespace Valvavan.SDK.Communication.Device
                 Proximity = 0;
                 Battery = 0;
                 IsInitialized = false;
-                IsAuthorized = false;                
+                AccessLevel = null; // clears IsAuthorized too, so that it is computed again after a reconnect
                 _isInitializing = 0; // reset init command guard
             }
 

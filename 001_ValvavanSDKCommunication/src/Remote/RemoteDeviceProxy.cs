@@ -524,7 +524,7 @@ namespace Valvavan.SDK.Communication.Remote
                 Proximity = 0;
                 Battery = 0;
                 IsInitialized = false;
-                IsAuthorized = false; 
+                AccessLevel = null; // clears IsAuthorized too, so that it is computed again after a reconnect
             }
             InvokeUtils.SafeInvoke(PropertyChanged, this, nameof(IsConnected), _log);
         }

@@ -2,6 +2,7 @@ using Valvavan.SDK.Communication.Logging;
 using System;
 using System.Collections.Generic;
 using System.Net;
+using System.Net.Http;
 using System.Net.Security;
 using System.Security.Cryptography.X509Certificates;
 
@@ -62,14 +63,29 @@ namespace Valvavan.SDK.Communication.HES.Client
             _allowedCertificates.Clear();
         }
 
+        /// <summary>
+        /// Applies the trusting configuration to a handler of the SDK's own http clients, which do not go through ServicePointManager.
+        /// </summary>
+        internal static HttpMessageHandler ConfigureHandler(HttpMessageHandler handler)
+        {
+            if (handler is HttpClientHandler httpClientHandler)
+                httpClientHandler.ServerCertificateCustomValidationCallback = (request, certificate, chain, sslPolicyErrors) => IsTrusted(request.RequestUri, sslPolicyErrors);
+            return handler;
+        }
+
         private static bool Validate(object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors)
         {
-            if (sender is HttpWebRequest httpWebRequest)
+            return IsTrusted((sender as HttpWebRequest)?.Address, sslPolicyErrors);
+        }
+
+        private static bool IsTrusted(Uri requestUri, SslPolicyErrors sslPolicyErrors)
+        {
+            if (_enabled)
             {
                 // try to find a registered endpoint that is a prefix of the request uri
                 foreach (var allowedDomain in _allowedCertificates)
                 {
-                    if (IsAllowedEndpoint(httpWebRequest.Address, allowedDomain))
+                    if (IsAllowedEndpoint(requestUri, allowedDomain))
                     {
                         return true;
                     }

@@ -22,7 +22,7 @@ namespace Valvavan.SDK.Communication.HES.Client
 
             HttpContent content = new StringContent(JsonSerializer.Serialize(workstationInfoDto), Encoding.UTF8, "application/json");
 
-            HttpClient client = new HttpClient();
+            HttpClient client = new HttpClient(EndpointCertificateManager.ConfigureHandler(new HttpClientHandler()));
             var response = await client.PostAsync(fullUri, content);
 
             if (!response.IsSuccessStatusCode)
@@ -44,7 +44,7 @@ namespace Valvavan.SDK.Communication.HES.Client
             StringUtils.EnsureTrailingChar(ref serverUrl, "/");
             var fullUri = serverUrl + CHALLENGE_REQUEST;
 
-            HttpClient client = new HttpClient();
+            HttpClient client = new HttpClient(EndpointCertificateManager.ConfigureHandler(new HttpClientHandler()));
             var response = await client.GetAsync(fullUri);
 
             if (response.IsSuccessStatusCode)
@@ -66,7 +66,7 @@ namespace Valvavan.SDK.Communication.HES.Client
 
             HttpContent content = new StringContent(JsonSerializer.Serialize(tokenCredentialsDTO), Encoding.UTF8, "application/json");
 
-            HttpClient client = new HttpClient();
+            HttpClient client = new HttpClient(EndpointCertificateManager.ConfigureHandler(new HttpClientHandler()));
             var response = await client.PostAsync(fullUri, content);
 
             var result = await response.Content.ReadAsStringAsync();

@@ -28,6 +28,7 @@ namespace Valvavan.SDK.Communication.HES.Client
                 hubConnection = new HubConnectionBuilder().WithUrl(hubAddress, options =>
                 {
                     options.Headers["WorkstationId"] = $"ConnectivityCheck_{Guid.NewGuid()}";
+                    options.HttpMessageHandlerFactory = EndpointCertificateManager.ConfigureHandler;
                 }).Build();
 
                 await hubConnection.StartAsync();

@@ -451,6 +451,7 @@ namespace Valvavan.SDK.Communication.HES.Client
                 {
                     options.Headers["DeviceId"] = device.SerialNo;
                     options.Headers["WorkstationId"] = workstationId;
+                    options.HttpMessageHandlerFactory = EndpointCertificateManager.ConfigureHandler;
                     // Authorization token provider
                     options.AccessTokenProvider = () => authTokenProvider.GetToken(hesAddress);
                 })
@@ -632,7 +633,7 @@ namespace Valvavan.SDK.Communication.HES.Client
                 Proximity = 0;
                 Battery = 0;
                 IsInitialized = false;
-                IsAuthorized = false;
+                AccessLevel = null; // clears IsAuthorized too, so that it is computed again after a reconnect
             }
             PropertyChanged.SafeInvoke(this, nameof(IsConnected), _log);
         }
