@@ -1,4 +1,5 @@
 using System.Runtime.InteropServices;
+using System.Text;
 
 namespace Valvavan.VscManagement
 {
@@ -24,7 +25,7 @@ namespace Valvavan.VscManagement
                           byte[] adminKey, int adminKeySize,
                           byte[] puk, int pukSize,
                           byte[] pin, int pinSize,
-                          [MarshalAs(UnmanagedType.LPWStr)] ref string instanceId,
+                          [MarshalAs(UnmanagedType.LPWStr)] StringBuilder instanceId,
                           ref bool reboot);
 
 

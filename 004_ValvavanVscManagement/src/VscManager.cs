@@ -20,17 +20,17 @@ namespace Valvavan.VscManagement
         {
             return Task.Run(() =>
             {
-                var vscInstanceId = new StringBuilder(32).ToString();
+                var vscInstanceId = new StringBuilder(32);
                 var reboot = false;
                 var adminKeySize = 24;
 
                 int result = UnmanagedScmWrapper.CreateSmartcard(vscName, adminKey, adminKeySize, puk,
-                    puk != null ? puk.Length : 0, pin, pin.Length, ref vscInstanceId, ref reboot);
+                    puk != null ? puk.Length : 0, pin, pin.Length, vscInstanceId, ref reboot);
 
                 if (result < 0)
                     throw new COMException($"Failed to create virtual smartcard. Error code: 0x{result:X8}", result);
 
-                return new CreateSmartcardOutput(vscInstanceId, vscName, reboot);
+                return new CreateSmartcardOutput(vscInstanceId.ToString(), vscName, reboot);
             });
         }
 

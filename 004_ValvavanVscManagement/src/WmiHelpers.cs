@@ -8,11 +8,13 @@ namespace Valvavan.VscManagement
     {
         public static List<ManagementObject> WmiGetScReaderList()
         {
-            var searcher = new ManagementObjectSearcher("SELECT * FROM Win32_PnPEntity WHERE ClassGuid = '{50dd5230-ba8a-11d1-bf5d-0000f805f530}'");
-            var collection = searcher.Get();
-            var count = collection.Count;
+            using (var searcher = new ManagementObjectSearcher("SELECT * FROM Win32_PnPEntity WHERE ClassGuid = '{50dd5230-ba8a-11d1-bf5d-0000f805f530}'"))
+            using (var collection = searcher.Get())
+            {
+                var count = collection.Count;
 
-            return collection.OfType<ManagementObject>().ToList();
+                return collection.OfType<ManagementObject>().ToList();
+            }
         }
 
         public static Dictionary<string, object> PDCToDictionary(PropertyDataCollection properties)

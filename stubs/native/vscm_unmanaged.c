@@ -11,9 +11,8 @@
  * A created card adds a card row and the Win32_PnPEntity row of its smart card reader (DeviceID = instance id);
  * deleting it removes both. Other readers (e.g. a physical one) may be written into the file as pnp rows.
  *
- * Strings from .NET are LPWStr, i.e. UTF-16 on every platform. The instance id goes back through a
- * `ref string` LPWStr: the callee receives a pointer to the caller's CoTaskMem buffer, frees it and stores a
- * new one allocated the same way (CoTaskMem is malloc/free on Unix).
+ * Strings from .NET are LPWStr, i.e. UTF-16 on every platform. The instance id goes back into the caller's
+ * buffer (a StringBuilder of 32 characters), with its terminating zero.
  * Results follow HRESULT: 0 on success, negative on failure (bad PIN/PUK/admin key size, unknown card).
  * The admin key is 24 bytes, or NULL with size 0 for the default.
  */
@@ -230,7 +229,7 @@ VSCM_API int CreateSmartcard(const uint16_t *vscName,
                              const unsigned char *adminKey, int adminKeySize,
                              const unsigned char *puk, int pukSize,
                              const unsigned char *pin, int pinSize,
-                             uint16_t **instanceId,
+                             uint16_t *instanceId,
                              int *reboot)
 {
     if (!instanceId || !reboot || !pin || !valid_secret_size(pinSize) ||
@@ -300,14 +299,8 @@ VSCM_API int CreateSmartcard(const uint16_t *vscName,
     if (result < 0)
         return result;
 
-    size_t length = strlen(id);
-    uint16_t *out = malloc((length + 1) * sizeof(uint16_t));
-    if (!out)
-        return VSCM_E_OUTOFMEMORY;
-    for (size_t i = 0; i <= length; i++)
-        out[i] = (unsigned char)id[i];
-    free(*instanceId);
-    *instanceId = out;
+    for (size_t i = 0; i <= strlen(id); i++)
+        instanceId[i] = (unsigned char)id[i];
     *reboot = 0;
     return 0;
 }
