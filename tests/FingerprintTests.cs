@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
@@ -29,18 +30,19 @@ namespace Valvavan.Tests
                     vault.TouchSensor(f);
             };
 
-            async Task<List<AddFingerprintState>> Enrol(int f)
+            var states = new List<AddFingerprintState>();
+            var procedure = new AddFingerprintProcedure();
+            procedure.FingerprintSuccessfulScanned += (s, e) => states.Add(e.State);
+            async Task<List<AddFingerprintState>> Enrol(int? f, CancellationToken ct)
             {
                 finger = f;
-                var states = new List<AddFingerprintState>();
-                var procedure = new AddFingerprintProcedure();
-                procedure.FingerprintSuccessfulScanned += (s, e) => states.Add(e.State);
-                await procedure.Run(device, None);
+                states.Clear();
+                await procedure.Run(device, ct);
                 return states;
             }
 
-            Assert.Equal(new[] { AddFingerprintState.Begin, AddFingerprintState.Next, AddFingerprintState.Next, AddFingerprintState.Completed }, await Enrol(7));
-            Assert.Equal(AddFingerprintState.Completed, (await Enrol(3)).Last());
+            Assert.Equal(new[] { AddFingerprintState.Begin, AddFingerprintState.Next, AddFingerprintState.Next, AddFingerprintState.Completed }, await Enrol(7, None));
+            Assert.Equal(AddFingerprintState.Completed, (await Enrol(3, None)).Last());
 
             // a match stands for the PIN the vault asks for after a logout
             await device.ResetAuthorization();
@@ -69,6 +71,10 @@ namespace Valvavan.Tests
             Assert.Equal(FpAddStatus.FpAddStatus_Running, (await device.GetFingerprintInfo()).Status);
             Assert.Equal(FingerprintStatus.Success_CANCEL, await device.CancelFingerprintOperation(20));
             Assert.Equal(FpAddStatus.FpAddStatus_Idle, (await device.GetFingerprintInfo()).Status);
+            // the procedure run again with no finger: no scan is reported before it is cancelled
+            using (var cancel = new CancellationTokenSource(1000))
+                await Assert.ThrowsAnyAsync<OperationCanceledException>(() => Enrol(null, cancel.Token));
+            Assert.Empty(states);
         }
 
         [Fact]

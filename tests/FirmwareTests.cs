@@ -65,6 +65,13 @@ namespace Valvavan.Tests
             await uploader.Run(true);
             Assert.Equal(boot[16..^128], vault.FlashedImage);
 
+            // a line so noisy that every block's CRC is wrong: the update fails instead of sending the block for ever
+            await devices.Connect(device.DeviceConnection.Connection.ConnectionId);
+            Assert.True(await device.WaitInitialization(5000, CancellationToken.None));
+            await uploader.EnterBoot();
+            await vault.DisturbBootTransfer(int.MaxValue);
+            Assert.Equal(ValvavanErrorCode.BOOT_STATUS_CRC_ERROR, await DeviceTests.Fails(() => uploader.Run(false).WaitAsync(TimeSpan.FromSeconds(30))));
+
             Assert.Equal(ValvavanErrorCode.FwUpdateBootBadImageFile, await DeviceTests.Fails(() => Uploader(ImageFile(0x02554645, boot, app)).Run(false)));
             Assert.Equal(ValvavanErrorCode.FwUpdateNoBootInImage, await DeviceTests.Fails(() => Uploader(ImageFile(Magic, new byte[0], app)).Run(true)));
         }

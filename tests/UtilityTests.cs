@@ -30,6 +30,13 @@ namespace Valvavan.Tests
                 .CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(1));
         });
 
+        /// <summary>A stream that hands out at most 7 bytes a Read, as a network stream may.</summary>
+        sealed class ShortReads : MemoryStream
+        {
+            public ShortReads(byte[] data) : base(data) { }
+            public override int Read(byte[] buffer, int offset, int count) => base.Read(buffer, offset, Math.Min(count, 7));
+        }
+
         static X509Certificate2 PublicOnly => X509CertificateLoader.LoadCertificate(Cert.Value.Export(X509ContentType.Cert));
 
         // J16: RFC 4648 vectors, one per padding length; decoding ignores case, spaces and padding
@@ -92,6 +99,13 @@ namespace Valvavan.Tests
             var back = CryptoHelper.Decrypt<Payload>(CryptoHelper.Encrypt(payload, key, CryptoKeyType.AesKey), key, CryptoKeyType.AesKey);
             Assert.Equal("n", back.Name);
             Assert.Equal(new[] { 1, 2 }, back.Values);
+            // the serializer made for Payload serves again: no new serializer assembly
+            int Generated() => AppDomain.CurrentDomain.GetAssemblies().Count(a => a.IsDynamic && a.GetName().Name == "Microsoft.GeneratedCode");
+            var generated = Generated();
+            CryptoHelper.Decrypt<Payload>(CryptoHelper.Encrypt(payload, key, CryptoKeyType.AesKey), key, CryptoKeyType.AesKey);
+            Assert.Equal(generated, Generated());
+            // a stream that returns fewer bytes than asked is read to the end
+            Assert.Equal(data, AesCryptoHelper.Decrypt(new ShortReads(CryptoHelper.Encrypt(data, key, CryptoKeyType.AesKey)), key, CryptoKeyType.AesKey));
 
             var file = Path.GetTempFileName();
             try
@@ -149,6 +163,8 @@ namespace Valvavan.Tests
             var randomSalt = CryptoUtils.CreateRandomSalt(4096);
             Assert.Equal(4096, randomSalt.Length);
             Assert.DoesNotContain((byte)0, randomSalt);
+            // a stream that ends early: the bytes read so far
+            Assert.Equal(5, new MemoryStream(new byte[5]).ReadAllBytes(new byte[10], 0, 10));
         }
 
         // J19
@@ -208,6 +224,7 @@ namespace Valvavan.Tests
             Assert.True(UrlUtils.TryGetDomainFromFomattedUrl("@https://www.example.com/x", out domain));
             Assert.Equal("@example.com", domain);
             Assert.False(UrlUtils.TryGetDomainFromFomattedUrl("#app name", out domain));
+            Assert.False(UrlUtils.TryGetDomainFromFomattedUrl("", out domain));
             Assert.Null(domain);
             Assert.True(UrlUtils.TryGetUri("127.0.0.1:5000", out var uri));
             Assert.Equal("http://127.0.0.1:5000/", uri.ToString());

@@ -38,7 +38,7 @@ namespace Valvavan.Stubs.Vault
         int _bootErasedPages;
         byte[] _bootIv;
         ulong _bootPagesReceived;
-        bool _bootNoise;
+        int _bootNoise;
 
         /// <summary>Public key of the images the bootloader accepts; null: it accepts none.</summary>
         public RSA ImageKey { get; set; }
@@ -46,8 +46,8 @@ namespace Valvavan.Stubs.Vault
         /// <summary>The blocks of the image the bootloader applied last.</summary>
         public byte[] FlashedImage { get; private set; }
 
-        /// <summary>Noise on the line: one bit of the next image page the bootloader receives is flipped.</summary>
-        public Task DisturbBootTransfer() => Post(() => _bootNoise = true);
+        /// <summary>Noise on the line: one bit of each of the next image pages the bootloader receives is flipped.</summary>
+        public Task DisturbBootTransfer(int pages = 1) => Post(() => _bootNoise = pages);
 
         [VaultCommand(FwCommand.BOOT)]
         VaultReply SwitchToBoot(VaultRequest request)
@@ -136,10 +136,10 @@ namespace Valvavan.Stubs.Vault
                 return;
             int page = packet[1];
             Array.Copy(packet, 2, _bootBlock, page * BootPageSize, BootPageSize);
-            if (_bootNoise)
+            if (_bootNoise > 0)
             {
                 _bootBlock[page * BootPageSize] ^= 0x01;
-                _bootNoise = false;
+                _bootNoise--;
             }
             _bootPagesReceived |= 1UL << page;
         }

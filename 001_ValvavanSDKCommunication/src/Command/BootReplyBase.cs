@@ -6,6 +6,7 @@ namespace Valvavan.SDK.Communication.Command
 
         public BootReplyBase(byte[] data)
         {
+            Result = data;
             if (data[1] != 0xA5)
             {
                 ValvavanException.ThrowBootError(data[1]);

@@ -16,7 +16,14 @@ namespace Valvavan.SDK.Communication.Connection
         readonly object _activeManagersLock = new object();
         readonly object _deviceConnectionsLock = new object();
 
-        public IReadOnlyList<IConnectionManager> ActiveManagers => _activeManagers.AsReadOnly();
+        public IReadOnlyList<IConnectionManager> ActiveManagers
+        {
+            get
+            {
+                lock (_activeManagersLock)
+                    return _activeManagers.ToList().AsReadOnly();
+            }
+        }
         public IReadOnlyCollection<IConnectionController> ConnectionControllers => _connectionControllers.AsReadOnly();
 
 

@@ -1479,8 +1479,8 @@ namespace Valvavan.SDK.Communication.Device
 
         public async Task DeleteStorageTable(byte tableNo, int? timeout = null)
         {
-            var v = await EnumRecordsAsync(tableNo).Select(sr => sr.Key).ToArrayAsync();
-            await DeleteStorage(tableNo, v);
+            var v = await EnumRecordsAsync(tableNo, timeout: timeout).Select(sr => sr.Key).ToArrayAsync();
+            await DeleteStorage(tableNo, v, timeout);
         }
 
         public Dasync.Collections.IAsyncEnumerable<Command.StorageRecord> EnumRecordsAsync(byte tableNo, ushort key = 0, ushort replyPageSize = 10, int? timeout = null)
@@ -1602,6 +1602,7 @@ namespace Valvavan.SDK.Communication.Device
                 if (disposing)
                 {
                     UnsubscribeFromQueueAndConnectionEvents();
+                    _commandSender.Dispose();
                 }
             }
 

@@ -14,6 +14,7 @@ namespace Valvavan.SDK.Communication.FW
         const Int32 HEADER_SIZE = 48;
         const Int32 SIGN_SIZE = 1024;
         const Int32 IV_SIZE = 16;
+        const Int32 COMMIT_ATTEMPTS = 3;
 
         readonly Logger _log;
         readonly string _imageFileName;
@@ -138,6 +139,7 @@ namespace Valvavan.SDK.Communication.FW
 
             // Add small delay between Boot Commands if it connected over Matsich USB Controlle
             bool needPause = device.DeviceConnection.Connection.ConnectionId.IdProvider == 1 ? false : true;
+            int failedCommits = 0;
 
             for (UInt16 blockNo = 0; blockNo < blockCount; blockNo++)
             {
@@ -158,11 +160,15 @@ namespace Valvavan.SDK.Communication.FW
                 }
                 catch (Exception ex)
                 {
+                    // A block the device keeps refusing ends the update
+                    if (++failedCommits >= COMMIT_ATTEMPTS)
+                        throw;
                     partialDataError = true;
                 }
 
                 if (!partialDataError)
                 {
+                    failedCommits = 0;
                     offset += SIGN_SIZE;
                     longOperation.Progress = (double)blockNo / blockCount * 100;
                 }

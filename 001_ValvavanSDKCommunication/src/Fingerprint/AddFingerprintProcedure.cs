@@ -23,6 +23,7 @@ namespace Valvavan.SDK.Communication.Fingerprint
 
         public async Task Run(IDevice device, CancellationToken ct)
         {
+            _tcs = new TaskCompletionSource<bool>();
             device.FingerprintStateChanged += Device_FingerprintStateChanged;
             try
             {
@@ -60,7 +61,8 @@ namespace Valvavan.SDK.Communication.Fingerprint
                         }
                         else
                         {
-                            throw new ValvavanException(ValvavanErrorCode.FingerprintOperationTimeout);
+                            // bad scan: the same sample is asked for again
+                            continue;
                         }
 
                         if (addNextResult.RemainingEntries == 0 || submittedEntries == maxEntries)

@@ -8,6 +8,7 @@
  */
 using Valvavan.SDK.Communication.Utils;
 using System;
+using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
@@ -36,6 +37,18 @@ namespace Valvavan.SDK.Communication.Security
         /// </summary>
         const int HEADER_LENGTH = 128;
 
+        /// <summary>
+        /// XmlSerializer(Type, Type[]) builds a new serializer assembly on every call, and such an
+        /// assembly is never unloaded, so one serializer is kept for each T and set of extra types.
+        /// </summary>
+        static readonly ConcurrentDictionary<string, XmlSerializer> _serializers = new ConcurrentDictionary<string, XmlSerializer>();
+
+        static XmlSerializer GetSerializer(Type type, Type[] extraTypes)
+        {
+            var key = string.Join(";", new[] { type }.Concat(extraTypes ?? Type.EmptyTypes).Select(t => t.AssemblyQualifiedName));
+            return _serializers.GetOrAdd(key, _ => new XmlSerializer(type, extraTypes));
+        }
+
         internal static void Encrypt<T>(Stream stream, T data, byte[] key, CryptoKeyType keyType, Type[] collectionMembersType = null)
         {
             using (Aes aes = Aes.Create())
@@ -63,7 +76,7 @@ namespace Valvavan.SDK.Communication.Security
 
                 // collectionMembersType is passed to XmlSerializer as extra types, and Decrypt<T>
                 // needs the same set to read derived objects back.
-                var xmlSerializer = new XmlSerializer(typeof(T), collectionMembersType);
+                var xmlSerializer = GetSerializer(typeof(T), collectionMembersType);
 
                 // The clear prefix is 2 + 64 + 16 = 82 bytes, written in the order Decrypt reads
                 // it.
@@ -135,17 +148,17 @@ namespace Valvavan.SDK.Communication.Security
             {
                 aes.Mode = CipherMode.CBC;
 
-                var xmlSerializer = new XmlSerializer(typeof(T), collectionMembersType);
+                var xmlSerializer = GetSerializer(typeof(T), collectionMembersType);
 
                 byte[] verBytes = new byte[VERSION.Length];
                 // This clear-prefix check is outside the try, so a mismatch surfaces as
                 // NotSupportedException, not as the corrupt-or-password error.
-                stream.Read(verBytes, 0, verBytes.Length);
+                stream.ReadAllBytes(verBytes, 0, verBytes.Length);
                 if (!verBytes.SequenceEqual(VERSION))
                     throw new NotSupportedException();
 
                 byte[] pswSalt = new byte[SALT_LENGTH];
-                stream.Read(pswSalt, 0, pswSalt.Length);
+                stream.ReadAllBytes(pswSalt, 0, pswSalt.Length);
 
                 switch (keyType)
                 {
@@ -158,7 +171,7 @@ namespace Valvavan.SDK.Communication.Security
                 }
 
                 var iv = new byte[IV_LENGTH];
-                stream.Read(iv, 0, iv.Length);
+                stream.ReadAllBytes(iv, 0, iv.Length);
                 aes.IV = iv;
 
                 try
@@ -208,12 +221,12 @@ namespace Valvavan.SDK.Communication.Security
                 aes.Mode = CipherMode.CBC;
 
                 byte[] verBytes = new byte[VERSION.Length];
-                stream.Read(verBytes, 0, verBytes.Length);
+                stream.ReadAllBytes(verBytes, 0, verBytes.Length);
                 if (!verBytes.SequenceEqual(VERSION))
                     throw new NotSupportedException();
 
                 byte[] pswSalt = new byte[SALT_LENGTH];
-                stream.Read(pswSalt, 0, pswSalt.Length);
+                stream.ReadAllBytes(pswSalt, 0, pswSalt.Length);
 
                 switch (keyType)
                 {
@@ -226,7 +239,7 @@ namespace Valvavan.SDK.Communication.Security
                 }
 
                 var iv = new byte[IV_LENGTH];
-                stream.Read(iv, 0, iv.Length);
+                stream.ReadAllBytes(iv, 0, iv.Length);
                 aes.IV = iv;
 
                 try

@@ -1,8 +1,9 @@
 /*
  * Small crypto primitives used by the helpers: PBKDF2 key derivation, random buffers and salts
- * from the system RNG, an exact-count read for CryptoStream, and SHA-256 hashing. Each call
+ * from the system RNG, an exact-count read for a stream, and SHA-256 hashing. Each call
  * creates its own RNG or hash object, so nothing is shared between calls.
  */
+using System.IO;
 using System.Security.Cryptography;
 using System.Text;
 
@@ -53,22 +54,22 @@ namespace Valvavan.SDK.Communication.Security
         }
 
         /// <summary>
-        /// Reads all bytes from CryptoStream.
+        /// Reads all bytes from a stream, such as a CryptoStream.
         /// </summary>
         /// <returns>The number of bytes been read.</returns>
-        public static int ReadAllBytes(this CryptoStream cryptoStream, byte[] buffer, int offset, int count)
+        public static int ReadAllBytes(this Stream stream, byte[] buffer, int offset, int count)
         {
             int totalReadBytes = 0;
 
             // Reads until count bytes have been stored from offset on; for example, a 128-byte
-            // header may arrive as 112 then 16 bytes. At end of stream it stops and returns that
-            // last Read's result.
+            // header may arrive as 112 then 16 bytes. At end of stream it stops and returns the
+            // number of bytes stored so far.
             while (totalReadBytes < count)
             {
                 int unreadBytesLeft = count - totalReadBytes;
-                int readBytes = cryptoStream.Read(buffer, offset + totalReadBytes, unreadBytesLeft);
+                int readBytes = stream.Read(buffer, offset + totalReadBytes, unreadBytesLeft);
                 if (readBytes <= 0)
-                    return readBytes;
+                    return totalReadBytes;
 
                 totalReadBytes += readBytes;
             }

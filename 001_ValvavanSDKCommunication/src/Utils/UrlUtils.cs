@@ -64,7 +64,7 @@ namespace Valvavan.SDK.Communication.Utils
 
         public static bool TryGetDomainFromFomattedUrl(string url, out string domain)
         {
-            if (url[0] != '@' && url[0] != '#')
+            if (string.IsNullOrEmpty(url) || (url[0] != '@' && url[0] != '#'))
                 return TryGetDomain(url, out domain);
 
             if (TryGetDomain(url.RemoveSpecialSymbols(), out string d))

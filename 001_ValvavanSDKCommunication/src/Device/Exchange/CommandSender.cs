@@ -157,7 +157,7 @@ namespace Valvavan.SDK.Communication.Device.Exchange
 
         async Task HandleDeviceBusy(DateTime startTimestamp)
         {
-            int busyTimeout = SdkConfig.DeviceBusyTransmitInterval;
+            int busyTimeout = SdkConfig.DeviceBusyTransmitTimeout;
 
             if ((DateTime.UtcNow - startTimestamp).TotalMilliseconds > busyTimeout)
             {
@@ -380,6 +380,7 @@ namespace Valvavan.SDK.Communication.Device.Exchange
             {
                 if (disposing)
                 {
+                    _connectionController.OperationCancelled -= ConnectionController_OperationCancelled;
                     _connectionController.PacketReceived -= ConnectionController_PacketReceived;
                 }
 

@@ -1,5 +1,6 @@
 using Valvavan.SDK.Communication.Utils;
 using System;
+using System.Collections;
 using System.Linq;
 
 namespace Valvavan.SDK.Communication.Device.Exchange
@@ -159,7 +160,7 @@ namespace Valvavan.SDK.Communication.Device.Exchange
 
         public override int GetHashCode()
         {
-            return Data.GetHashCode();
+            return StructuralComparisons.StructuralEqualityComparer.GetHashCode(Data);
         }
     }
 }

@@ -506,10 +506,17 @@ namespace Valvavan.SDK.Communication.HES.Client
         }
         public async Task Shutdown(bool cleanEncryption)
         {
-            await _hubConnection.StopAsync().ConfigureAwait(false);
-            UnsubscribeFromQueueAndConnectionEvents();
-            _commandSender.Dispose();
-            _hubConnection.Closed -= HubConnection_Closed;
+            try
+            {
+                await _hubConnection.StopAsync().ConfigureAwait(false);
+            }
+            finally
+            {
+                UnsubscribeFromQueueAndConnectionEvents();
+                _commandSender.Dispose();
+                _hubConnection.Closed -= HubConnection_Closed;
+                await _hubConnection.DisposeAsync().ConfigureAwait(false);
+            }
         }
 
         private async Task SendCommandAndWaitResponseAsync(RemoteCommand command, int timeout)
