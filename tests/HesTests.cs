@@ -155,6 +155,13 @@ namespace Valvavan.Tests
             await proxy.Shutdown(false);
             Assert.True(SpinWait.SpinUntil(() => !hes.IsDeviceConnected("VV0000000014"), Timeout));
             tokens.Revoke();
+
+            // removing the proxy shuts it down once more; that does no harm and frees its channel
+            var removed = new TaskCompletionSource<object>(TaskCreationOptions.RunContinuationsAsynchronously);
+            devices.DeviceRemoved += (s, e) => removed.TrySetResult(e.Device);
+            devices.RemoveDeviceChannel(proxy);
+            Assert.Same(proxy, await removed.Task.WaitAsync(Timeout));
+            Assert.Contains((byte)3, devices.GetAvailableChannels(device));
         }
 
         /// <summary>Remote buffer for the channel library's relay: the channel, then the message (id BE, length LE, data).</summary>

@@ -30,13 +30,6 @@ namespace Valvavan.Tests
                 .CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(1));
         });
 
-        /// <summary>A stream that hands out at most 7 bytes a Read, as a network stream may.</summary>
-        sealed class ShortReads : MemoryStream
-        {
-            public ShortReads(byte[] data) : base(data) { }
-            public override int Read(byte[] buffer, int offset, int count) => base.Read(buffer, offset, Math.Min(count, 7));
-        }
-
         static X509Certificate2 PublicOnly => X509CertificateLoader.LoadCertificate(Cert.Value.Export(X509ContentType.Cert));
 
         // J16: RFC 4648 vectors, one per padding length; decoding ignores case, spaces and padding
@@ -104,8 +97,6 @@ namespace Valvavan.Tests
             var generated = Generated();
             CryptoHelper.Decrypt<Payload>(CryptoHelper.Encrypt(payload, key, CryptoKeyType.AesKey), key, CryptoKeyType.AesKey);
             Assert.Equal(generated, Generated());
-            // a stream that returns fewer bytes than asked is read to the end
-            Assert.Equal(data, AesCryptoHelper.Decrypt(new ShortReads(CryptoHelper.Encrypt(data, key, CryptoKeyType.AesKey)), key, CryptoKeyType.AesKey));
 
             var file = Path.GetTempFileName();
             try

@@ -515,7 +515,6 @@ namespace Valvavan.SDK.Communication.HES.Client
                 UnsubscribeFromQueueAndConnectionEvents();
                 _commandSender.Dispose();
                 _hubConnection.Closed -= HubConnection_Closed;
-                await _hubConnection.DisposeAsync().ConfigureAwait(false);
             }
         }
 
