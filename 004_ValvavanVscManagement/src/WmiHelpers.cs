@@ -11,8 +11,6 @@ namespace Valvavan.VscManagement
             using (var searcher = new ManagementObjectSearcher("SELECT * FROM Win32_PnPEntity WHERE ClassGuid = '{50dd5230-ba8a-11d1-bf5d-0000f805f530}'"))
             using (var collection = searcher.Get())
             {
-                var count = collection.Count;
-
                 return collection.OfType<ManagementObject>().ToList();
             }
         }

@@ -64,8 +64,6 @@ namespace System.Management
             _objects = objects;
         }
 
-        public int Count => _objects.Count;
-
         public IEnumerator GetEnumerator()
         {
             return _objects.GetEnumerator();
