@@ -12,7 +12,7 @@ namespace Valvavan.SDK.Communication.BLE
         /// </summary>
         public static string ConnectionIdToChannelId(string connectionId, byte channel)
         {
-            return channel == 1 ? connectionId : $"{connectionId}_{channel}";
+            return channel == (byte)DefaultDeviceChannel.Main ? connectionId : $"{connectionId}_{channel}";
         }
 
         /// <summary>

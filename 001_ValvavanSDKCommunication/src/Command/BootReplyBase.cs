@@ -7,7 +7,7 @@ namespace Valvavan.SDK.Communication.Command
         public BootReplyBase(byte[] data)
         {
             Result = data;
-            if (data[1] != 0xA5)
+            if (data[1] != (byte)FwBootCommandStatus.BOOT_STATUS_OK)
             {
                 ValvavanException.ThrowBootError(data[1]);
             }

@@ -11,7 +11,7 @@ namespace Valvavan.SDK.Communication.Command
         public DeleteStorageReply(DirectCommandReply reply)
             : base(reply)
         {
-            if (reply.Code != 0xA002)
+            if (reply.Code != (int)FwCommand.SUCCESS)
                 throw new ValvavanException(ValvavanErrorCode.WrongReplyData);
 
             if (reply.Data?.Length > 0)
@@ -29,7 +29,7 @@ namespace Valvavan.SDK.Communication.Command
     internal sealed class DeleteStorageCommand : DirectCommand
     {
         public DeleteStorageCommand(byte tableNo, params ushort[] keys)
-            : base((FwCommand)(0xA600 + tableNo))
+            : base(FwCommand.DS_DELETE + tableNo)
         {
             foreach (var key in keys)
             {

@@ -5,7 +5,7 @@ namespace Valvavan.SDK.Communication.Command
     internal sealed class EnumStorageCommand : DirectCommand
     {
         public EnumStorageCommand(byte tableNo, ushort key, ushort maxCount)
-            : base((FwCommand)(0xA700 + tableNo))
+            : base(FwCommand.DS_ENUM + tableNo)
         {
             PutValue(key, true);
             PutValue(maxCount, true);

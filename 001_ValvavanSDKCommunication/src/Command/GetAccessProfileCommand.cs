@@ -13,7 +13,7 @@ namespace Valvavan.SDK.Communication.Command
         internal GetAccessProfileReply(DirectCommandReply reply)
             : base(reply)
         {
-            CheckCode(reply.Code, 0xA019);
+            CheckCode(reply.Code, FwCommand.GETACCESSREPLY);
 
             AccessParams.MasterKey_Bond = reply.Data[1].GetBit(0);
             AccessParams.MasterKey_Channel = reply.Data[1].GetBit(1);

@@ -5,7 +5,7 @@ namespace Valvavan.SDK.Communication.Command
     internal class LookupStorageCommand : DirectCommand
     {
         public LookupStorageCommand(byte tableNo, ushort key, ushort maxCount, ushort ofset, byte[] data)
-            : base((FwCommand)(0xA800 + tableNo))
+            : base(FwCommand.DS_LOOKUP + tableNo)
         {
             PutValue(key, true);
             PutValue(maxCount, true);

@@ -25,7 +25,7 @@ namespace Valvavan.SDK.Communication.Command
         internal ReadStorageReply(DirectCommandReply reply) : base(reply)
         {
             CheckCodeRange(reply.Code, FwCommand.DS_REPLY);
-            Table = (byte)(reply.Code - 0xAF00);
+            Table = (byte)(reply.Code - (int)FwCommand.DS_REPLY);
 
             if (reply.Data.Length != 0)
             {
@@ -52,7 +52,7 @@ namespace Valvavan.SDK.Communication.Command
     internal sealed class ReadStorageCommand : DirectCommand
     {
         public ReadStorageCommand(byte tableNo, params ushort[] keys)
-            : base((FwCommand)(0xA400 + tableNo))
+            : base(FwCommand.DS_READ + tableNo)
         {
             foreach (var key in keys)
             {

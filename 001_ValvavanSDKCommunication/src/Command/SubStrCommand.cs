@@ -6,7 +6,7 @@ namespace Valvavan.SDK.Communication.Command
     internal sealed class SubStrCommand : DirectCommand
     {
         public SubStrCommand(byte tableNo, ushort key, ushort maxCount, ushort offset, string substr)
-            : base((FwCommand)(0xA900 + tableNo))
+            : base(FwCommand.DS_SUBSTR + tableNo)
         {
             PutValue(key, true);
             PutValue(maxCount, true);

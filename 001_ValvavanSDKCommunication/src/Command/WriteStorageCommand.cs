@@ -13,7 +13,7 @@ namespace Valvavan.SDK.Communication.Command
             : base(reply)
         {
             CheckCodeRange(reply.Code, FwCommand.DS_KEYLIST);
-            Table = (byte)(reply.Code - 0xAE00);
+            Table = (byte)(reply.Code - (int)FwCommand.DS_KEYLIST);
 
             int keysCount = reply.Data?.Length / 2 ?? 0;
             if (keysCount <= 0)
@@ -35,7 +35,7 @@ namespace Valvavan.SDK.Communication.Command
         }
 
         public WriteStorageCommand(byte tableNo, params StorageRecord[] storageRecords)
-            : base((FwCommand)(0xA500 + tableNo))
+            : base(FwCommand.DS_WRITE + tableNo)
         {
             foreach (var record in storageRecords)
             {

@@ -532,7 +532,7 @@ namespace Valvavan.SDK.Communication.Device
                 }
 
                 // If device is windows BLE
-                if (connectionController.Connection.ConnectionId.IdProvider == 2)
+                if (connectionController.Connection.ConnectionId.IdProvider == (byte)DefaultConnectionIdProvider.WinBle)
                 {
                     return BLE.BleUtils.ConnectionIdToChannelId("BTHLE-" + connectionController.Connection.ConnectionId.DeviceName, channel);
                 }

@@ -138,7 +138,7 @@ namespace Valvavan.SDK.Communication.FW
             offset += IV_SIZE;
 
             // Add small delay between Boot Commands if it connected over Matsich USB Controlle
-            bool needPause = device.DeviceConnection.Connection.ConnectionId.IdProvider == 1 ? false : true;
+            bool needPause = device.DeviceConnection.Connection.ConnectionId.IdProvider != (byte)DefaultConnectionIdProvider.Csr;
             int failedCommits = 0;
 
             for (UInt16 blockNo = 0; blockNo < blockCount; blockNo++)

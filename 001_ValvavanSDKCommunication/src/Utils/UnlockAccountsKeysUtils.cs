@@ -11,7 +11,7 @@ namespace Valvavan.SDK.Communication.Utils
 
         public static async Task<ushort[]> GetUnlockAccountsKeys(IDeviceStorage storage)
         {
-            string list = await storage.ReadStorageAsString(33, 1);
+            string list = await storage.ReadStorageAsString((byte)StorageTable.Config, (ushort)StorageConfigItem.UnlockAccountKey);
             if (string.IsNullOrEmpty(list))
                 return Array.Empty<ushort>();
             return GetKeys(list);

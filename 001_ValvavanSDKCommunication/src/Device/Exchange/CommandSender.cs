@@ -254,7 +254,7 @@ namespace Valvavan.SDK.Communication.Device.Exchange
                         await ProcessData(null);
                         var result = await _commandTcs.Task.TimeoutAfter(waitResponseTimeout);
 
-                        if (result.Code == 0xA002)
+                        if (result.Code == (int)FwCommand.SUCCESS)
                         {
                             return true;
                         }
@@ -342,7 +342,7 @@ namespace Valvavan.SDK.Communication.Device.Exchange
                         }
                         else
                         {
-                            if (reply.Data.Length == 0 && reply.Code != 0xA002)
+                            if (reply.Data.Length == 0 && reply.Code != (int)FwCommand.SUCCESS)
                                 return new RemoteCommandResponse(reply.Code);
                             return new RemoteCommandResponse(reply.Data);
                         }

@@ -104,21 +104,21 @@ namespace Valvavan.SDK.Communication.Device.Exchange
         /// <summary>
         /// value of the header, type of pkt
         /// </summary>
-        public bool IsCommit { get { return Data[DATA_PKT_HEADER_INDEX] == 0x10; } }
+        public bool IsCommit { get { return Data[DATA_PKT_HEADER_INDEX] == (byte)FwControlCommand.COMMIT; } }
 
-        public bool IsState { get { return Data[DATA_PKT_HEADER_INDEX] == 0x16; } }
+        public bool IsState { get { return Data[DATA_PKT_HEADER_INDEX] == (byte)FwControlCommand.STATUS; } }
 
-        public bool IsFingerprintState { get { return Data[DATA_PKT_HEADER_INDEX] == 0x1B; } }
+        public bool IsFingerprintState { get { return Data[DATA_PKT_HEADER_INDEX] == (byte)FwControlCommand.FINGERPRINT; } }
 
-        public bool IsProgress { get { return Data[DATA_PKT_HEADER_INDEX] == 0x11; } }
+        public bool IsProgress { get { return Data[DATA_PKT_HEADER_INDEX] == (byte)FwControlCommand.PROGRESS; } }
 
-        public bool IsCancel { get { return Data[DATA_PKT_HEADER_INDEX] == 0x12; } }
+        public bool IsCancel { get { return Data[DATA_PKT_HEADER_INDEX] == (byte)FwControlCommand.CANCEL; } }
 
-        public bool IsShutdown { get { return Data[DATA_PKT_HEADER_INDEX] == 0x14; } }
+        public bool IsShutdown { get { return Data[DATA_PKT_HEADER_INDEX] == (byte)FwControlCommand.SHUTDOWN; } }
 
-        public bool IsDeviceBusy { get { return Data[DATA_PKT_HEADER_INDEX] == 0x17; } }
+        public bool IsDeviceBusy { get { return Data[DATA_PKT_HEADER_INDEX] == (byte)FwControlCommand.BUSY; } }
 
-        public bool IsWipe { get { return Data[DATA_PKT_HEADER_INDEX] == 0x18; } }
+        public bool IsWipe { get { return Data[DATA_PKT_HEADER_INDEX] == (byte)FwControlCommand.WIPE; } }
 
         public bool IsSpecialPacket
         {
