@@ -7,7 +7,7 @@ namespace Valvavan.SDK.Communication.Command
 {
     internal sealed class AccessCommand : DirectCommand
     {
-        public AccessCommand(DateTime ctime, byte[] key, AccessParams prm) : base((int)FwCommand.ACCESS)
+        public AccessCommand(DateTime ctime, byte[] key, AccessParams prm) : base(FwCommand.ACCESS)
         {
             var uTime = BitConverter.GetBytes((int)ctime.ConvertToUnixTime());
 

@@ -16,7 +16,7 @@ namespace Valvavan.SDK.Communication.Command
 
         protected void PutValue(Int32 value, bool reverse = false)
         {
-            byte[] bytes = BitConverter.GetBytes((Int32)value);
+            byte[] bytes = BitConverter.GetBytes(value);
 
             if (reverse)
             {
@@ -28,7 +28,7 @@ namespace Valvavan.SDK.Communication.Command
 
         protected void PutValue(UInt16 value, bool reverse = false)
         {
-            byte[] bytes = BitConverter.GetBytes((UInt16)value);
+            byte[] bytes = BitConverter.GetBytes(value);
 
             if (reverse)
             {

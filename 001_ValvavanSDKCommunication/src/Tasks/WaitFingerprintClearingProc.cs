@@ -23,7 +23,7 @@ namespace Valvavan.SDK.Communication.Tasks
             try
             {
                 _device.FingerprintStateChanged += Device_FingerprintStateChanged;
-                await _device.ClearFingerprints((sbyte)(FP_COMMANDS_TIMEOUT / 2));
+                await _device.ClearFingerprints(FP_COMMANDS_TIMEOUT / 2);
                 return await _tcs.Task.TimeoutAfter(timeout, ct);
 
             }

@@ -24,7 +24,7 @@ namespace Valvavan.SDK.Communication.Tasks
             try
             {
                 _device.FingerprintStateChanged += Device_FingerprintStateChanged;
-                await _device.SearchFingerprint(FP_COMMANDS_TIMEOUT, (sbyte)1);
+                await _device.SearchFingerprint(FP_COMMANDS_TIMEOUT, 1);
                 return await _tcs.Task.TimeoutAfter(timeout, ct);
 
             }
@@ -44,7 +44,7 @@ namespace Valvavan.SDK.Communication.Tasks
             try
             {
                 _device.FingerprintStateChanged += Device_FingerprintStateChangedWithResult;
-                await _device.SearchFingerprint(FP_COMMANDS_TIMEOUT, (sbyte)1);
+                await _device.SearchFingerprint(FP_COMMANDS_TIMEOUT, 1);
                 return await _tcsWithResult.Task.TimeoutAfter(timeout, ct);
 
             }

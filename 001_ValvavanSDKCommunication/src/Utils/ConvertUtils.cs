@@ -111,7 +111,7 @@ namespace Valvavan.SDK.Communication.Utils
                 return Array.Empty<byte>();
 
             int numChars = hex.Length;
-            int numBytes = (int)(numChars / 2);
+            int numBytes = numChars / 2;
             byte[] bytes = new byte[numBytes];
             for (int i = 0; i < numBytes; i++)
                 bytes[i] = Convert.ToByte(hex.Substring(i * 2, 2), 16);
@@ -127,7 +127,7 @@ namespace Valvavan.SDK.Communication.Utils
                 return Array.Empty<sbyte>();
 
             int numChars = hex.Length;
-            int numBytes = (int)(numChars / 2);
+            int numBytes = numChars / 2;
             sbyte[] bytes = new sbyte[numBytes];
             for (int i = 0; i < numBytes; i++)
                 bytes[i] = Convert.ToSByte(hex.Substring(i * 2, 2), 16);

@@ -28,7 +28,7 @@ namespace Valvavan.SDK.Communication.Utils
         {
             TaskCompletionSource<bool> taskCompletionSource = new TaskCompletionSource<bool>();
             _queue.Enqueue(taskCompletionSource);
-            _semaphore.WaitAsync().ContinueWith((Task t) =>
+            _semaphore.WaitAsync().ContinueWith(t =>
             {
                 if (_queue.TryDequeue(out TaskCompletionSource<bool> tcs))
                 {
