@@ -1479,8 +1479,8 @@ namespace Valvavan.SDK.Communication.Device
 
         public async Task DeleteStorageTable(byte tableNo, int? timeout = null)
         {
-            var v = await EnumRecordsAsync(tableNo, timeout: timeout).Select(sr => sr.Key).ToArrayAsync();
-            await DeleteStorage(tableNo, v, timeout);
+            var keys = await EnumRecordsAsync(tableNo, timeout: timeout).Select(sr => sr.Key).ToArrayAsync();
+            await DeleteStorage(tableNo, keys, timeout);
         }
 
         public Dasync.Collections.IAsyncEnumerable<Command.StorageRecord> EnumRecordsAsync(byte tableNo, ushort key = 0, ushort replyPageSize = 10, int? timeout = null)
@@ -1490,9 +1490,9 @@ namespace Valvavan.SDK.Communication.Device
                 Command.ReadStorageReply reply;
                 do
                 {
-                    var v = await SendCommandAndWaitResponseAsync(
+                    var directReply = await SendCommandAndWaitResponseAsync(
                         new Command.EnumStorageCommand(tableNo, key, replyPageSize), timeout ?? _defaultTimeout);
-                    reply = new Command.ReadStorageReply(v);
+                    reply = new Command.ReadStorageReply(directReply);
 
                     foreach (var r in reply.Records)
                     {
@@ -1512,9 +1512,9 @@ namespace Valvavan.SDK.Communication.Device
                 Command.ReadStorageReply reply;
                 do
                 {
-                    var v = await SendCommandAndWaitResponseAsync(
+                    var directReply = await SendCommandAndWaitResponseAsync(
                         new Command.LookupStorageCommand(tableNo, key, maxCount, offset, data), timeout ?? _defaultTimeout);
-                    reply = new Command.ReadStorageReply(v);
+                    reply = new Command.ReadStorageReply(directReply);
 
                     foreach (var r in reply.Records)
                     {
@@ -1534,9 +1534,9 @@ namespace Valvavan.SDK.Communication.Device
                 Command.ReadStorageReply reply;
                 do
                 {
-                    var v = await SendCommandAndWaitResponseAsync(
+                    var directReply = await SendCommandAndWaitResponseAsync(
                         new Command.SubStrCommand(tableNo, key, maxCount, offset, substr), timeout ?? _defaultTimeout);
-                    reply = new Command.ReadStorageReply(v);
+                    reply = new Command.ReadStorageReply(directReply);
 
                     foreach (var r in reply.Records)
                     {

@@ -39,7 +39,7 @@ namespace Valvavan.SDK.Communication.FW
         {
             if (!_device.IsBoot)
             {
-                CancellationTokenSource CancellationTokenSource = new CancellationTokenSource();
+                CancellationTokenSource cancellationTokenSource = new CancellationTokenSource();
                 try
                 {
                     await _device.SwitchToBoot();
@@ -50,8 +50,7 @@ namespace Valvavan.SDK.Communication.FW
                         await Task.Delay(3000);           // 3 sec.
                     }
                     await _deviceManager.Connect(_device.DeviceConnection.Connection.ConnectionId);
-                    Task<bool> WFI_Task = _device.WaitInitialization(SdkConfig.DeviceInitializationTimeout, CancellationTokenSource.Token);
-                    if (await WFI_Task == false)
+                    if (await _device.WaitInitialization(SdkConfig.DeviceInitializationTimeout, cancellationTokenSource.Token) == false)
                         throw new ValvavanException(ValvavanErrorCode.FwUpdateBootConnectFailed);
                 }
                 catch (Exception ex)
@@ -61,7 +60,7 @@ namespace Valvavan.SDK.Communication.FW
                 }
                 finally
                 {
-                    CancellationTokenSource.Dispose();
+                    cancellationTokenSource.Dispose();
                 }
             }
         }

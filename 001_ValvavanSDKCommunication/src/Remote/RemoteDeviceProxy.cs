@@ -251,7 +251,7 @@ namespace Valvavan.SDK.Communication.Remote
             {
                 if (_accessLevel == null || !_accessLevel.Equals(value))
                 {
-                    bool isWasLocked = _accessLevel?.IsLocked ?? false;
+                    bool wasLocked = _accessLevel?.IsLocked ?? false;
 
                     _accessLevel = value;
                     InvokeUtils.SafeInvoke(AccessLevelChanged, this, _accessLevel, _log);
@@ -262,7 +262,7 @@ namespace Valvavan.SDK.Communication.Remote
                     else
                         IsAuthorized = false;
 
-                    if (!isWasLocked && _accessLevel != null && _accessLevel.IsLocked)
+                    if (!wasLocked && _accessLevel != null && _accessLevel.IsLocked)
                         InvokeUtils.SafeInvoke(Locked, this, EventArgs.Empty, _log);
                 }
             }
@@ -558,7 +558,7 @@ namespace Valvavan.SDK.Communication.Remote
         void Connection_FingerprintStateChanged(object sender, byte[] data)
         {
             var fpState = new FinterprintStateReply(data);
-            var eventArgs = new FingerprintState()
+            var state = new FingerprintState()
             {
                 Status = fpState.Status,
                 Id = fpState.Id,
@@ -566,7 +566,7 @@ namespace Valvavan.SDK.Communication.Remote
                 Data = fpState.Data
             };
             InvokeUtils.SafeInvoke(FingerprintStateChanged, this,
-                new FingerprintStateEventArgs(eventArgs), _log);
+                new FingerprintStateEventArgs(state), _log);
         }
 
         void CommandQueue_TransmitErrorOccured(object sender, ValvavanErrorCode e)

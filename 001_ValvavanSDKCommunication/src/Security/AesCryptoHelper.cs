@@ -129,11 +129,11 @@ namespace Valvavan.SDK.Communication.Security
                     VERSION.CopyTo(header, 0);
                     MAGIC.CopyTo(header, VERSION.Length);
 
-                    byte[] data2 = new byte[header.Length + data.Length];
-                    header.CopyTo(data2, 0);
-                    data.CopyTo(data2, header.Length);
+                    byte[] headerAndData = new byte[header.Length + data.Length];
+                    header.CopyTo(headerAndData, 0);
+                    data.CopyTo(headerAndData, header.Length);
 
-                    cryptoStream.Write(data2, 0, data2.Length);
+                    cryptoStream.Write(headerAndData, 0, headerAndData.Length);
                 }
             }
         }

@@ -28,9 +28,9 @@ namespace Valvavan.SDK.Communication.Utils
 
         public static byte[] SetIntToTwoByte(int num, bool reverse = false)
         {
-            var x = BitConverter.GetBytes(num);
+            var intBytes = BitConverter.GetBytes(num);
             byte[] numBytes = new byte[2];
-            Array.Copy(x, numBytes, numBytes.Length);
+            Array.Copy(intBytes, numBytes, numBytes.Length);
             if (reverse)
                 Array.Reverse(numBytes);
             return numBytes;

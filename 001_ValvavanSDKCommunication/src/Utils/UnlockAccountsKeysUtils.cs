@@ -22,7 +22,7 @@ namespace Valvavan.SDK.Communication.Utils
             if (string.IsNullOrEmpty(oldUnlockAccountsKeysValue))
                 return newKey;
 
-            var keys = oldUnlockAccountsKeysValue.Split(SEPARATOR).ToArray();
+            var keys = oldUnlockAccountsKeysValue.Split(SEPARATOR);
             if (keys.Contains(newKey))
                 return oldUnlockAccountsKeysValue;
             return $"{oldUnlockAccountsKeysValue}{SEPARATOR}{newKey}";

@@ -40,15 +40,15 @@ namespace Valvavan.SDK.Communication.Utils
 
             try
             {
-                var prj = new Uri(url);
+                var uri = new Uri(url);
 
-                string scheme = prj.GetLeftPart(UriPartial.Scheme);
-                string tmp = prj.GetLeftPart(UriPartial.Authority).Replace(scheme, "");
-                if (tmp.StartsWith("www."))
-                    tmp = tmp.Remove(0, 4);
-                if (!string.IsNullOrWhiteSpace(tmp))
+                string scheme = uri.GetLeftPart(UriPartial.Scheme);
+                string host = uri.GetLeftPart(UriPartial.Authority).Replace(scheme, "");
+                if (host.StartsWith("www."))
+                    host = host.Remove(0, 4);
+                if (!string.IsNullOrWhiteSpace(host))
                 {
-                    domain = tmp;
+                    domain = host;
                     return true;
                 }           
             }

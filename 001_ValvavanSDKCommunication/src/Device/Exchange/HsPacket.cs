@@ -20,17 +20,17 @@ namespace Valvavan.SDK.Communication.Device.Exchange
         {
             get
             {
-                byte[] test = new byte[4];
+                byte[] valueBytes = new byte[4];
 
                 for (int i = 0; i < 3; i++)
                 {
-                    test[2].SetBit(i, Data[GetHeaderIndex()].GetBit(i));
+                    valueBytes[2].SetBit(i, Data[GetHeaderIndex()].GetBit(i));
                 }
 
-                test[3] = Data[DATA_PKT_HEADER_INDEX + GetHeaderIndex()];
+                valueBytes[3] = Data[DATA_PKT_HEADER_INDEX + GetHeaderIndex()];
 
-                Array.Reverse(test);
-                return BitConverter.ToInt32(test, 0);
+                Array.Reverse(valueBytes);
+                return BitConverter.ToInt32(valueBytes, 0);
             }
             set
             {
@@ -63,16 +63,16 @@ namespace Valvavan.SDK.Communication.Device.Exchange
                 if (GetHeaderIndex() >= Data.Length)
                     return 0;
 
-                byte[] test = new byte[4];
+                byte[] valueBytes = new byte[4];
 
                 for (int i = 5; i < 8; i++)
                 {
-                    test[3].SetBit(i - 5, Data[GetHeaderIndex()].GetBit(i));
+                    valueBytes[3].SetBit(i - 5, Data[GetHeaderIndex()].GetBit(i));
                 }
 
-                Array.Reverse(test);
+                Array.Reverse(valueBytes);
 
-                return BitConverter.ToInt32(test, 0);
+                return BitConverter.ToInt32(valueBytes, 0);
             }
             set
             {

@@ -30,10 +30,10 @@ namespace Valvavan.SDK.Communication.HES.Client
 
         public HesResponse(Exception ex)
         {
-            if (ex is ValvavanException he)
+            if (ex is ValvavanException valvavanException)
             {
-                Code = he.ErrorCode;
-                Message = he.Message;
+                Code = valvavanException.ErrorCode;
+                Message = valvavanException.Message;
             }
             else
             {

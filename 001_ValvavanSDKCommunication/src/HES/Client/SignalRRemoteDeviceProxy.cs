@@ -520,7 +520,7 @@ namespace Valvavan.SDK.Communication.HES.Client
 
         private async Task SendCommandAndWaitResponseAsync(RemoteCommand command, int timeout)
         {
-            HesResponse fResponse = null;
+            HesResponse hesResponse = null;
             try
             {
                 if (!IsConnected)
@@ -528,26 +528,26 @@ namespace Valvavan.SDK.Communication.HES.Client
 
                 RemoteCommandResponse responseEncrypted = await _commandSender.RelayCommandAndWaitResponse(command, timeout);
 
-                fResponse = await DotNETUtils.HubTimeoutAfter<HesResponse>(_hubConnection.InvokeAsync<HesResponse>(
+                hesResponse = await DotNETUtils.HubTimeoutAfter<HesResponse>(_hubConnection.InvokeAsync<HesResponse>(
                     nameof(RemoteCommandResponse), responseEncrypted, null), SdkConfig.HesRequestTimeout).ConfigureAwait(false);
 
-                if (fResponse.Code != ValvavanErrorCode.Ok)
-                    throw new ValvavanException(fResponse.Code);
+                if (hesResponse.Code != ValvavanErrorCode.Ok)
+                    throw new ValvavanException(hesResponse.Code);
             }
             catch (Exception ex)
             {
                 _log.WriteLine(ex.Message, Logging.LogErrorSeverity.Information);
                 // The relay failed before the HES had its answer (e.g. the vault is not connected): tell the HES
-                if (fResponse == null)
+                if (hesResponse == null)
                     await SendErrorMessageReply(nameof(RemoteCommandResponse), ex.Message);
             }
 
 
-            if (fResponse != null)
+            if (hesResponse != null)
             {
-                if (fResponse.Code != ValvavanErrorCode.Ok)
+                if (hesResponse.Code != ValvavanErrorCode.Ok)
                 {
-                    await SendErrorMessageReply(nameof(RemoteCommandResponse), fResponse.Message);
+                    await SendErrorMessageReply(nameof(RemoteCommandResponse), hesResponse.Message);
                 }
             }
         }
@@ -572,12 +572,12 @@ namespace Valvavan.SDK.Communication.HES.Client
         {
             try
             {
-                HesResponse fResponse = await DotNETUtils.HubTimeoutAfter(
+                HesResponse hesResponse = await DotNETUtils.HubTimeoutAfter(
                     _hubConnection.InvokeAsync<HesResponse>(methodName, (RemoteCommandResponse)null, message),
                     SdkConfig.HesRequestTimeout).ConfigureAwait(false);
 
-                if (fResponse.Code != ValvavanErrorCode.Ok)
-                    throw new ValvavanException(fResponse.Code);
+                if (hesResponse.Code != ValvavanErrorCode.Ok)
+                    throw new ValvavanException(hesResponse.Code);
             }
             catch (Exception ex)
             {

@@ -37,7 +37,7 @@ namespace Valvavan.SDK.Communication.Security.Cryptolib_2
         static extern int Lib_hsProcess(IntPtr hsi, byte[] buffer, int inlen);
 
         [DllImport(libraryName, EntryPoint = "hsClose", CallingConvention = CallingConvention.Cdecl)]
-        static extern int Lib_hsCLose(IntPtr hsi);
+        static extern int Lib_hsClose(IntPtr hsi);
 
         [DllImport(libraryName, EntryPoint = "hsDebugInit", CallingConvention = CallingConvention.Cdecl)]
         static extern int Lib_hsDebugInit(int code);
@@ -187,7 +187,7 @@ namespace Valvavan.SDK.Communication.Security.Cryptolib_2
             ValidateContext(context);
             try
             {
-                Lib_hsCLose(context);
+                Lib_hsClose(context);
             }
             catch (AccessViolationException e)
             {
