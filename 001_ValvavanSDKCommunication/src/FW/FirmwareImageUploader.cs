@@ -1,6 +1,7 @@
 using Valvavan.SDK.Communication.Device;
 using Valvavan.SDK.Communication.LongOperations;
 using Valvavan.SDK.Communication.Logging;
+using Valvavan.SDK.Communication.Utils;
 using System;
 using System.IO;
 using System.Threading;
@@ -137,7 +138,7 @@ namespace Valvavan.SDK.Communication.FW
             offset += IV_SIZE;
 
             // Add small delay between Boot Commands if it connected over Matsich USB Controlle
-            bool needPause = device.DeviceConnection.Connection.ConnectionId.IdProvider != (byte)DefaultConnectionIdProvider.Csr;
+            bool needPause = !device.IsCsrConnection();
             int failedCommits = 0;
 
             for (UInt16 blockNo = 0; blockNo < blockCount; blockNo++)
